@@ -1,0 +1,148 @@
+// Stand-in for Burn, the WiX 3 engine that hosts the bootstrapper application. Burn is a host
+// program and is not rebuilt here: this class only answers the IBootstrapperEngine calls the
+// bootstrapper makes. It keeps variables, records log lines and the Detect, Plan, Apply and Quit
+// calls; members nothing calls throw NotSupportedException.
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Text;
+using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+
+namespace BurnStandIn
+{
+    public sealed class BurnEngine : IBootstrapperEngine
+    {
+        private const int S_OK = 0;
+        private const int E_MOREDATA = unchecked((int)0x800700EA);
+        private const int E_NOTFOUND = unchecked((int)0x80070490);
+
+        private readonly Dictionary<string, object> _variables = new Dictionary<string, object>();
+
+        public List<KeyValuePair<LogLevel, string>> LogLines { get; } = new List<KeyValuePair<LogLevel, string>>();
+        public int DetectCount { get; private set; }
+        public List<LaunchAction> PlannedActions { get; } = new List<LaunchAction>();
+        public int ApplyCount { get; private set; }
+        public int? QuitCode { get; private set; }
+
+        public void Log(LogLevel level, string message)
+        {
+            lock (LogLines)
+            {
+                LogLines.Add(new KeyValuePair<LogLevel, string>(level, message));
+            }
+        }
+
+        public int GetVariableString(string name, IntPtr value, ref int capacity)
+        {
+            if (!TryGet(name, out var stored))
+            {
+                return E_NOTFOUND;
+            }
+            var text = Convert.ToString(stored);
+            if (value == IntPtr.Zero || capacity <= text.Length)
+            {
+                capacity = text.Length + 1;
+                return E_MOREDATA;
+            }
+            var chars = (text + "\0").ToCharArray();
+            Marshal.Copy(chars, 0, value, chars.Length);
+            capacity = text.Length;
+            return S_OK;
+        }
+
+        public int GetVariableNumeric(string name, out long value)
+        {
+            value = 0;
+            if (!TryGet(name, out var stored))
+            {
+                return E_NOTFOUND;
+            }
+            value = Convert.ToInt64(stored);
+            return S_OK;
+        }
+
+        public int GetVariableVersion(string name, out long value)
+        {
+            value = 0;
+            if (!TryGet(name, out var stored))
+            {
+                return E_NOTFOUND;
+            }
+            var version = stored as Version ?? new Version(Convert.ToString(stored));
+            value = ((long)version.Major << 48) | ((long)version.Minor << 32) | ((long)Math.Max(version.Build, 0) << 16) | (long)Math.Max(version.Revision, 0);
+            return S_OK;
+        }
+
+        public void SetVariableString(string name, IntPtr value)
+        {
+            Set(name, value == IntPtr.Zero ? null : Marshal.PtrToStringUni(value));
+        }
+
+        public void SetVariableNumeric(string name, long value)
+        {
+            Set(name, value);
+        }
+
+        public void SetVariableVersion(string name, long value)
+        {
+            Set(name, new Version((int)(value >> 48 & 0xFFFF), (int)(value >> 32 & 0xFFFF), (int)(value >> 16 & 0xFFFF), (int)(value & 0xFFFF)));
+        }
+
+        public void Detect(IntPtr hwndParent)
+        {
+            DetectCount++;
+        }
+
+        public void Plan(LaunchAction action)
+        {
+            PlannedActions.Add(action);
+        }
+
+        public void Apply(IntPtr hwndParent)
+        {
+            ApplyCount++;
+        }
+
+        /// <summary>
+        /// Embedded progress goes to a parent bundle; with no parent, nothing listens and the
+        /// answer is always "go on".
+        /// </summary>
+        public void SendEmbeddedProgress(int progressPercentage, int overallPercentage, out int result)
+        {
+            result = 0;
+        }
+
+        public void Quit(int exitCode)
+        {
+            QuitCode = exitCode;
+        }
+
+        private bool TryGet(string name, out object value)
+        {
+            lock (_variables)
+            {
+                return _variables.TryGetValue(name, out value) && value != null;
+            }
+        }
+
+        private void Set(string name, object value)
+        {
+            lock (_variables)
+            {
+                _variables[name] = value;
+            }
+        }
+
+        public void GetPackageCount(out int packageCount) => throw new NotSupportedException();
+        public int FormatString(string format, StringBuilder formattedString, ref int capacity) => throw new NotSupportedException();
+        public int EscapeString(string input, StringBuilder escapedString, ref int capacity) => throw new NotSupportedException();
+        public void EvaluateCondition(string condition, out bool value) => throw new NotSupportedException();
+        public void SendEmbeddedError(int errorCode, string message, int uiHint, out int result) => throw new NotSupportedException();
+        public void SetUpdate(string localSource, string downloadSource, long size, UpdateHashType hashType, byte[] hash, int hashSize) => throw new NotSupportedException();
+        public void SetLocalSource(string packageOrContainerId, string payloadId, string path) => throw new NotSupportedException();
+        public void SetDownloadSource(string packageOrContainerId, string payloadId, string url, string user, string password) => throw new NotSupportedException();
+        public void CloseSplashScreen() => throw new NotSupportedException();
+        public int Elevate(IntPtr hwndParent) => throw new NotSupportedException();
+        public void LaunchApprovedExe(IntPtr hwndParent, string approvedExeForElevationId, string arguments, int waitForInputIdleTimeout) => throw new NotSupportedException();
+    }
+}
