@@ -11,11 +11,9 @@ using System.Windows;
 using System.Windows.Controls;
 using ConnectBA.NetworkChecker;
 using ConnectBA.NetworkChecker.Interfaces;
-using ConnectBA.NetworkChecker.Logger;
 using ConnectBA.NetworkChecker.Models;
 using ConnectBA.NetworkChecker.Service;
 using ProxyFramework.Helpers;
-using ProxyFramework.Pac;
 
 namespace ConnectBA.NetworkChecker.Service
 {

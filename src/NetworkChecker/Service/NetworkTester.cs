@@ -11,7 +11,6 @@ using System.Net.Http;
 using System.Windows;
 using ConnectBA.NetworkChecker.Interfaces;
 using ProxyFramework.Helpers;
-using ProxyFramework.Pac;
 using System.Threading;
 #endif
 
