@@ -1,8 +1,6 @@
-using ConnectBA.Exceptions;
 using ConnectBA.Logging;
 using ConnectBA.NetworkChecker.Interfaces;
 using ConnectBA.NetworkChecker.Models;
-using ConnectBA.NetworkChecker.Services;
 using ConnectBA.Properties;
 using ConnectBA.Regions;
 using ConnectBA.Validator;

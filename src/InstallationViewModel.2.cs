@@ -64,7 +64,7 @@ namespace ConnectBA
                     {
                         // DataSyncOnly preselection runs after the defaults, so it overrides the
                         // IsRDSChoosed value set just above.
-                        ApplyDataSyncOnlyRDSState(isUpdate: true, isInstalled: false);
+                        ApplyDataSyncOnlyRDSState(isDataSyncOnlyEnabled: true, isModifyMode: false);
                     }
                 }
 
@@ -101,7 +101,7 @@ namespace ConnectBA
                     // the DataSyncOnly RDS handling on modify.
                     if (bootstrapperVars?.Contains("DataSyncOnly") == true && bootstrapperVars["DataSyncOnly"] == "1")
                     {
-                        ApplyDataSyncOnlyRDSState(isUpdate: true, isInstalled: true);
+                        ApplyDataSyncOnlyRDSState(isDataSyncOnlyEnabled: true, isModifyMode: true);
                     }
                 }
 
@@ -558,6 +558,8 @@ namespace ConnectBA
                     
                     // Set TVSETTINGSFILEPATH to point to our working copy for TeamViewer installation
                     SetTeamViewerSettingsFilePath(workingSettingsFile);
+                    // Kept so the working copy is removed once the TeamViewer installation completes.
+                    _teamViewerSettingsFilePath = workingSettingsFile;
                 }
                 else
                 {

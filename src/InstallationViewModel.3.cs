@@ -61,7 +61,7 @@ namespace ConnectBA
                     // Skip if the app is already installed - RDS toggle only applies to new installations.
                     if (Root?.DetectState != DetectionState.Present)
                     {
-                        ApplyDataSyncOnlyRDSState(value);
+                        ApplyDataSyncOnlyRDSState(value, isModifyMode: false);
                     }
                     
                     SecureLogger.Log(LogLevel.Standard, $"Data Sync Only Mode changed to: {value}", "Connectivity");
@@ -183,7 +183,7 @@ namespace ConnectBA
                 var proxyCredentials = proxyAuthResult.ProxyCredentials;
                 
                 // 3. Execute network connectivity checks
-                var results = await ExecuteNetworkCheckAsync(jsonConfig, enabledHosts, proxyCredentials, cancellationToken);
+                var results = await RunNetworkCheck(jsonConfig, proxyCredentials, cancellationToken, enabledHosts);
                 
                 // 4. Categorize results and generate detailed logs
                 var networkCategorization = CategorizeNetworkResults(results);

@@ -371,18 +371,20 @@ namespace ConnectBA
                 // The AES string must be decrypted first. It is the key for the two TeamViewer
                 // values below, so reordering these steps would decrypt them with ciphertext. The
                 // dashes are removed from the connect id before it is used as the key.
-                response.AesString = Connect.Utils.DecryptionUtils.DecryptStringWithAesV2(
+                response.AesString = global::Connect.Utils.DecryptionUtils.DecryptStringWithAesV2(
                     response.OblerelConnectId.Replace("-", string.Empty),
                     response.AesString);
 
                 if (!string.IsNullOrWhiteSpace(response.TvInstallerId))
                 {
-                    TvInstallerId = Connect.Utils.DecryptionUtils.DecryptStringWithAes(response.AesString, response.TvInstallerId);
+                    TvInstallerId = global::Connect.Utils.DecryptionUtils.DecryptStringWithAes(response.AesString, response.TvInstallerId);
                 }
 
                 if (!string.IsNullOrWhiteSpace(response.TvInstallerApiToken))
                 {
-                    TvApiToken = Connect.Utils.DecryptionUtils.DecryptStringWithAes(response.AesString, response.TvInstallerApiToken);
+                    TvApiToken = global::Connect.Utils.DecryptionUtils.DecryptStringWithAes(response.AesString, response.TvInstallerApiToken);
+                    // TvUtil.ReAssignTvAssignment reads the token from this Burn variable.
+                    ConnectBootstrapper.Model.Engine.StringVariables["TVAPITOKEN"] = TvApiToken;
                 }
 
                 // Only the DPAPI-protected, base64 form of the decrypted string is kept in

@@ -145,7 +145,7 @@ namespace ConnectBA
 
                         MessageBoxResult result = MessageBoxResult.None;
                         ConnectBootstrapper.Dispatcher.Invoke(new Action(() =>
-                            result = MessageBox.Show(Message, Root.InstalleeInfo, button, MessageBoxImage.Error)
+                            result = MessageBox.Show(Message, GetResource("ApplicationTitle"), button, MessageBoxImage.Error)
                         ));
                         // The masked hint is compared with the chosen button's enum value; a hint
                         // of 2 or above 4 falls back to OK, so the box's answer is passed back to

@@ -566,7 +566,7 @@ namespace ConnectBA
         {
             // The check applies only to a fresh install. When the bundle is already present, or no
             // conflicting client is found, nothing happens.
-            if (Root.DetectState != InstallationState.Absent ||
+            if (Root.DetectState != DetectionState.Absent ||
                 !TvUtil.CheckOtherOrTeamViewerInstalled(IsOblerelConnectInstalled()))
             {
                 return;

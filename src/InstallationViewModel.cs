@@ -131,9 +131,9 @@ namespace ConnectBA
         /// </summary>
         public ICommand NextCommand => _nextCommand
             ??= new RelayCommand(
-                param => OnNextCommandExecuted(),
+                OnNextCommandExecuted,
                 param => IsWaitingState
-                         && (InstallPhase == InstallPhase.None
+                         && (InstallPhase == InstallPhase.LanguageSelection
                              || InstallPhase == InstallPhase.Eula
                              || InstallPhase == InstallPhase.ConnectivityCheck
                              || InstallPhase == InstallPhase.Instrument
@@ -176,7 +176,7 @@ namespace ConnectBA
         /// page is the first one shown, so there is nothing to go back to.
         /// </summary>
         public ICommand BackCommand => _backCommand
-            ??= new RelayCommand(OnBackCommandExecuted,
+            ??= new RelayCommand(GoBack,
                 param => IsWaitingState
                          && (InstallPhase == InstallPhase.Eula
                              || InstallPhase == InstallPhase.ConnectivityCheck
@@ -508,7 +508,7 @@ namespace ConnectBA
 
             SecureLogger.Log(LogLevel.Error, "User cancelled proxy configuration.", "Proxy");
             Message = GetResource("NetworkError");
-            ShowErrorMessageBox(Message, waitCursor: true);
+            ShowErrorMessageBox(Message);
 
             return false;
         }
@@ -519,7 +519,7 @@ namespace ConnectBA
                 string.Format(CultureInfo.InvariantCulture,
                     Resources.LogAzureException, ex));
 
-            ShowErrorMessageBox(GetResource("NetworkError"), waitCursor: true);
+            ShowErrorMessageBox(GetResource("NetworkError"));
         }
 
         public ICommand RestartCommand => _restartCommand ??= new RelayCommand(param =>
@@ -530,7 +530,7 @@ namespace ConnectBA
 
         public ICommand RunConnectivityCheckCommand => _runConnectivityCheckCommand ??=
             new RelayCommand(
-                async param => await RunConnectivityChecksAsync(true),
+                OnRunConnectivityCheckCommandExecuted,
                 param => IsRunCheckEnabled && !IsConnectivityCheckInProgress);
 
         #endregion COmmands
@@ -553,14 +553,14 @@ namespace ConnectBA
                 ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Error,
                     string.Format(CultureInfo.InvariantCulture, Resources.LogAzureFileEmpty));
 
-                ShowErrorMessageBox(GetResourceWithZipPath("InstallationFailed"), waitCursor: true);
+                ShowErrorMessageBox(GetResourceWithZipPath("InstallationFailed"));
                 return false;
             }
 
             this.Countries = RegionConfigHelper.GetAllCountries(this._regionXmlText, this.LanguageId);
             if (this.Countries == null)
             {
-                ShowErrorMessageBox(GetResourceWithZipPath("InstallationFailed"), waitCursor: true);
+                ShowErrorMessageBox(GetResourceWithZipPath("InstallationFailed"));
                 return false;
             }
 

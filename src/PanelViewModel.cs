@@ -7,8 +7,6 @@ using Connect.Utils;
 using ConnectBA.Helpers;
 using ConnectBA.Logging;
 using ConnectBA.TeamViewerUtil;
-using ConnectBA.Util;
-using ProLicenseClient.Model;
 using ConnectBA.Properties;
 
 namespace ConnectBA

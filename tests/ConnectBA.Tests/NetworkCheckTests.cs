@@ -72,15 +72,15 @@ public class NetworkCheckTests : IDisposable
     }
 
     [Fact]
-    public async Task TrustedProxyTunnelReachesTheHostAndAClosedProxyPortFailsIt()
+    public async Task ManualProxyTunnelReachesTheHostAndAClosedProxyPortFailsIt()
     {
         const string Hosts = """
-            "localhost": { "Category": "oblerel", "NoProxy": { "Network": "CONN OK", "SSL": "OK", "Connection": "ANY-FAIL" } }
+            "localhost": { "Category": "oblerel", "ExplicitTrustedProxy": { "Network": "CONN OK", "SSL": "OK", "Connection": "ANY-FAIL" } }
             """;
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        ProxyHelper.SaveProxySettings(new ProxySettings { ProxyType = ProxyType.TrustedProxy, ProxyAddress = "127.0.0.1", Port = port });
+        ProxyHelper.SaveProxySettings(new ProxySettings { ProxyType = ProxyType.Manual, ProxyAddress = "127.0.0.1", Port = port });
         var connectLines = new List<string>();
         var proxy = Task.Run(() =>
         {

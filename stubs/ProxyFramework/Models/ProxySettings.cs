@@ -4,7 +4,8 @@
 namespace ProxyFramework.Models
 {
     /// <summary>
-    /// How the proxy is chosen. Manual, ManualProxy, Custom, Internet and TrustedProxy use the
+    /// How the proxy is chosen. ManualProxy, Custom and TrustedProxy are other names of Manual,
+    /// as ConnectBA's callers use them for the proxy the user entered; Manual and Internet use the
     /// saved address and port; AutoDetect, UseSystemProxy and PAC use the system proxy.
     /// </summary>
     public enum ProxyType
@@ -12,12 +13,12 @@ namespace ProxyFramework.Models
         NoProxy = 0,
         AutoDetect = 1,
         Manual = 2,
-        ManualProxy = 3,
+        ManualProxy = Manual,
+        Custom = Manual,
+        TrustedProxy = Manual,
         UseSystemProxy = 4,
         PAC = 5,
-        Custom = 6,
-        Internet = 7,
-        TrustedProxy = 8
+        Internet = 7
     }
 
     public enum ProxyDetectionMethod
