@@ -59,8 +59,9 @@ namespace ConnectBA
                 Dispatcher = Dispatcher.CurrentDispatcher;
                 var root = new RootViewModel();
                 // The window is created in every display mode: status and error texts come from
-                // its resources.
-                View = new MainView { DataContext = root };
+                // its resources. It is published before its bindings run, since they read it.
+                View = new MainView();
+                View.DataContext = root;
                 root.InstallationViewModel.LanguageId = View.LanguageSelection;
                 View.Closed += (sender, e) => Dispatcher.InvokeShutdown();
 

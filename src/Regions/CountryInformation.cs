@@ -40,13 +40,5 @@ namespace ConnectBA.Regions
                 return _namesByLanguage.TryGetValue(FallbackLanguageId, out name) ? name : OracleInstalledAtCountryName;
             }
         }
-
-        /// <summary>
-        /// The country combo box has no DisplayMemberPath, so it shows this text.
-        /// </summary>
-        public override string ToString()
-        {
-            return LocalizedCountryName;
-        }
     }
 }
