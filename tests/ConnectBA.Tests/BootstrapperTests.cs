@@ -10,7 +10,6 @@ using Xunit;
 
 namespace ConnectBA.Tests;
 
-[Collection(BootstrapperCollection.Name)]
 public class BootstrapperTests
 {
     private readonly BurnEngine _burn = new BurnEngine();

@@ -3,20 +3,15 @@ using BurnStandIn;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Xunit;
 
+// The code logs through the one ConnectBootstrapper.Model and keeps the proxy settings in one
+// file, so the test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ConnectBA.Tests;
 
 /// <summary>
 /// Wraps the Burn stand-in in BootstrapperCore's Engine, whose constructor is internal.
 /// </summary>
-[CollectionDefinition(Name)]
-public sealed class BootstrapperCollection
-{
-    /// <summary>
-    /// Tests that set ConnectBootstrapper.Model share it, so they do not run in parallel.
-    /// </summary>
-    public const string Name = "Bootstrapper model";
-}
-
 internal static class BurnHost
 {
     public static Engine CreateEngine(BurnEngine burn) =>

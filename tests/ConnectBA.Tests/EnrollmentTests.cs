@@ -13,7 +13,6 @@ namespace ConnectBA.Tests;
 /// The enrollment calls through Enrollment, the way the wizard makes them, against the enrollment
 /// server stand-in started on a free port.
 /// </summary>
-[Collection("Saved proxy settings")]
 public sealed class EnrollmentTests : IDisposable
 {
     private readonly EnrollmentServer _server = new EnrollmentServer();

@@ -14,7 +14,6 @@ namespace ConnectBA.Tests;
 /// saved proxy settings. Every host is on this machine: 127.0.0.x literals and localhost, whose
 /// port 443 is closed, and a listener that answers CONNECT as a trusted proxy would.
 /// </summary>
-[Collection("Saved proxy settings")]
 public class NetworkCheckTests : IDisposable
 {
     private readonly ProxySettings _savedBefore = ProxyHelper.GetSavedProxySettings();
