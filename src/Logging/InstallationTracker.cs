@@ -422,9 +422,7 @@ namespace ConnectBA.Logging
                             string displayValue = rawValue?.ToString() ?? "(null)";
 
                             // Redact token-like values
-                            bool isSensitive = valueName.IndexOf("token", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                               valueName.IndexOf("password", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                               valueName.IndexOf("secret", StringComparison.OrdinalIgnoreCase) >= 0;
+                            bool isSensitive = SecureLogger.IsSensitive(valueName);
 
                             if (isSensitive)
                             {

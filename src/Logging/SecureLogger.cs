@@ -64,7 +64,11 @@ namespace ConnectBA.Logging
             return copy.ToString(Formatting.None);
         }
 
-        private static bool IsSensitive(string name)
+        /// <summary>
+        /// Whether a name marks its value as a token, password or secret; the registry
+        /// validation log uses the same rule.
+        /// </summary>
+        internal static bool IsSensitive(string name)
         {
             return name != null &&
                    (name.IndexOf("token", StringComparison.OrdinalIgnoreCase) >= 0 ||
