@@ -693,14 +693,14 @@ namespace ConnectBA
                                         nameof(IsRDSApplied), nameof(IsRDSFailed),
                                         nameof(IsSyncClientApplied), nameof(IsSyncClientFailed));
             }
-            else if (nameof(RootViewModel.DetectState) == e.PropertyName)
+            if (nameof(RootViewModel.InstallState) == e.PropertyName || nameof(RootViewModel.DetectState) == e.PropertyName)
             {
                 OnPropertyChanged(nameof(Status), nameof(IsRepairVisible), nameof(IsInstallVisible), nameof(IsUninstallVisible),
                                         nameof(IsNextVisible), nameof(IsBackVisible), nameof(IsLanguageSelectionViewVisible),
                                         nameof(IsSetupImageVisible), nameof(IsInstrumentViewVisible), nameof(IsLicenseViewVisible),
                                         nameof(IsConnectivityCheckViewVisible), nameof(IsEulaViewVisible), nameof(IsConsentWarningVisible), nameof(IsStatusVisible),
                                         nameof(IsContactViewVisible), nameof(AllowComponentView), nameof(IsComponentViewVisible), nameof(IsErrorViewVisible),
-                                        nameof(IsModifyViewVisible), nameof(IsRDSChoosed), nameof(IsSyncClientChoosed),
+                                        nameof(IsModifyViewVisible), nameof(IsModifyVisible), nameof(IsRDSChoosed), nameof(IsSyncClientChoosed),
                                         nameof(IsRDSStatusVisible), nameof(IsSyncClientStatusVisible),
                                         nameof(IsRDSApplied), nameof(IsRDSFailed),
                                         nameof(IsSyncClientApplied), nameof(IsSyncClientFailed));
