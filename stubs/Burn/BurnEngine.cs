@@ -1,7 +1,8 @@
 // Stand-in for Burn, the WiX 3 engine that hosts the bootstrapper application. Burn is a host
 // program and is not rebuilt here: this class only answers the IBootstrapperEngine calls the
-// bootstrapper makes. It keeps variables, records log lines and the Detect, Plan, Apply and Quit
-// calls; members nothing calls throw NotSupportedException.
+// bootstrapper makes. It keeps string variables and records log lines and the planned actions;
+// Detect, Apply and Quit start nothing. Members nothing calls, the numeric and version variables
+// among them, throw NotSupportedException.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -19,10 +20,7 @@ namespace BurnStandIn
         private readonly Dictionary<string, object> _variables = new Dictionary<string, object>();
 
         public List<KeyValuePair<LogLevel, string>> LogLines { get; } = new List<KeyValuePair<LogLevel, string>>();
-        public int DetectCount { get; private set; }
         public List<LaunchAction> PlannedActions { get; } = new List<LaunchAction>();
-        public int ApplyCount { get; private set; }
-        public int? QuitCode { get; private set; }
 
         public void Log(LogLevel level, string message)
         {
@@ -50,47 +48,13 @@ namespace BurnStandIn
             return S_OK;
         }
 
-        public int GetVariableNumeric(string name, out long value)
-        {
-            value = 0;
-            if (!TryGet(name, out var stored))
-            {
-                return E_NOTFOUND;
-            }
-            value = Convert.ToInt64(stored);
-            return S_OK;
-        }
-
-        public int GetVariableVersion(string name, out long value)
-        {
-            value = 0;
-            if (!TryGet(name, out var stored))
-            {
-                return E_NOTFOUND;
-            }
-            var version = stored as Version ?? new Version(Convert.ToString(stored));
-            value = ((long)version.Major << 48) | ((long)version.Minor << 32) | ((long)Math.Max(version.Build, 0) << 16) | (long)Math.Max(version.Revision, 0);
-            return S_OK;
-        }
-
         public void SetVariableString(string name, IntPtr value)
         {
             Set(name, value == IntPtr.Zero ? null : Marshal.PtrToStringUni(value));
         }
 
-        public void SetVariableNumeric(string name, long value)
-        {
-            Set(name, value);
-        }
-
-        public void SetVariableVersion(string name, long value)
-        {
-            Set(name, new Version((int)(value >> 48 & 0xFFFF), (int)(value >> 32 & 0xFFFF), (int)(value >> 16 & 0xFFFF), (int)(value & 0xFFFF)));
-        }
-
         public void Detect(IntPtr hwndParent)
         {
-            DetectCount++;
         }
 
         public void Plan(LaunchAction action)
@@ -100,7 +64,6 @@ namespace BurnStandIn
 
         public void Apply(IntPtr hwndParent)
         {
-            ApplyCount++;
         }
 
         /// <summary>
@@ -114,7 +77,6 @@ namespace BurnStandIn
 
         public void Quit(int exitCode)
         {
-            QuitCode = exitCode;
         }
 
         private bool TryGet(string name, out object value)
@@ -133,6 +95,10 @@ namespace BurnStandIn
             }
         }
 
+        public int GetVariableNumeric(string name, out long value) => throw new NotSupportedException();
+        public int GetVariableVersion(string name, out long value) => throw new NotSupportedException();
+        public void SetVariableNumeric(string name, long value) => throw new NotSupportedException();
+        public void SetVariableVersion(string name, long value) => throw new NotSupportedException();
         public void GetPackageCount(out int packageCount) => throw new NotSupportedException();
         public int FormatString(string format, StringBuilder formattedString, ref int capacity) => throw new NotSupportedException();
         public int EscapeString(string input, StringBuilder escapedString, ref int capacity) => throw new NotSupportedException();

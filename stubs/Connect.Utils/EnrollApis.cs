@@ -50,10 +50,10 @@ namespace Connect.Utils
         public static NetworkMapperJsonResult GetNetworkMapperJsonTextFromUrl(string apiUri, string environment, string regionCode)
         {
             var result = new NetworkMapperJsonResult();
+            // The wizard's uninstall removes the cache from this folder.
             string cacheFile = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "ConnectBA",
-                UtilsSettings.Get("NetworkMapperCacheFile"));
+                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                "Oblerel Dorvinia", "Connect", "config", "networkmapper_cache.json");
 
             try
             {

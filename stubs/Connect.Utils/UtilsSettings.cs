@@ -1,7 +1,6 @@
 // Stand-in for the maker's Connect.Utils library: its addresses. They come from
 // Connect.Utils.json beside Connect.Utils.dll, read on each call, with the keys RegionXmlUrl,
-// UpdateServerUri, TechnicalUrl ({0} = language id) and NetworkMapperCacheFile (a file name
-// under the user's local application data folder "ConnectBA").
+// UpdateServerUri and TechnicalUrl ({0} = language id).
 using System;
 using System.IO;
 using Newtonsoft.Json.Linq;

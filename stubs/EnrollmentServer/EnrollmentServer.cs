@@ -3,13 +3,17 @@
 // details, component choice, install events, the remote-support group and unenrollment. The real
 // server cannot be had here; this one answers the same calls on 127.0.0.1, works out every reply
 // from the request and from EnrollmentServerData.json beside the program, keeps what it issued and
-// received in memory, and prints one line per call.
+// received in memory, and prints one line per call. The program also answers HTTPS on port 443,
+// where the connectivity check measures the host list's hosts.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -25,7 +29,7 @@ namespace EnrollmentStandIn
     public sealed class EnrollmentServer : IDisposable
     {
         public const int DefaultPort = 5199;
-        public const string DataFileName = "EnrollmentServerData.json";
+        private const string DataFileName = "EnrollmentServerData.json";
 
         private const string Api = "/api/v3/";
 
@@ -52,23 +56,23 @@ namespace EnrollmentStandIn
         private readonly Dictionary<InstrumentData, InstrumentKeys> _keys = new Dictionary<InstrumentData, InstrumentKeys>();
         private readonly List<ReceivedCall> _received = new List<ReceivedCall>();
         private HttpListener _listener;
+        private int _port;
+        private TcpListener _httpsListener;
 
         /// <summary>
-        /// Reads the data file, by default the one beside this assembly.
+        /// Reads the data file beside this assembly.
         /// </summary>
-        public EnrollmentServer(string dataFile = null)
+        public EnrollmentServer()
         {
-            dataFile ??= Path.Combine(Path.GetDirectoryName(typeof(EnrollmentServer).Assembly.Location), DataFileName);
+            var dataFile = Path.Combine(Path.GetDirectoryName(typeof(EnrollmentServer).Assembly.Location), DataFileName);
             _data = JsonConvert.DeserializeObject<ServerData>(File.ReadAllText(dataFile));
         }
 
-        public int Port { get; private set; }
-
-        public string BaseUrl => "http://127.0.0.1:" + Port;
+        public string BaseUrl => "http://127.0.0.1:" + _port;
 
         public void Start(int port)
         {
-            Port = port;
+            _port = port;
             var listener = new HttpListener();
             listener.Prefixes.Add(BaseUrl + "/");
             listener.Start();
@@ -76,10 +80,33 @@ namespace EnrollmentStandIn
             Task.Run(() => ListenAsync(listener));
         }
 
+        /// <summary>
+        /// Answers HTTPS on 127.0.0.1:443, where the connectivity check measures its hosts, with a
+        /// self-signed certificate made here: a plain 200 to every request. Throws SocketException
+        /// when the port can't be bound.
+        /// </summary>
+        public void StartHttps()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 443);
+            listener.Start();
+            _httpsListener = listener;
+            using (var key = RSA.Create(2048))
+            {
+                var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                using (var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1)))
+                {
+                    var certificate = X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null);
+                    Task.Run(() => ListenHttpsAsync(listener, certificate));
+                }
+            }
+        }
+
         public void Stop()
         {
             _listener?.Close();
             _listener = null;
+            _httpsListener?.Stop();
+            _httpsListener = null;
         }
 
         public void Dispose()
@@ -101,6 +128,52 @@ namespace EnrollmentStandIn
                     return;
                 }
                 _ = Task.Run(() => Serve(context));
+            }
+        }
+
+        private static async Task ListenHttpsAsync(TcpListener listener, X509Certificate2 certificate)
+        {
+            while (true)
+            {
+                TcpClient client;
+                try
+                {
+                    client = await listener.AcceptTcpClientAsync();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                _ = Task.Run(() => ServeHttpsAsync(client, certificate));
+            }
+        }
+
+        /// <summary>
+        /// A client that refuses the certificate, or only opens the port, ends the handshake.
+        /// </summary>
+        private static async Task ServeHttpsAsync(TcpClient client, X509Certificate2 certificate)
+        {
+            using (client)
+            using (var tls = new SslStream(client.GetStream()))
+            {
+                try
+                {
+                    await tls.AuthenticateAsServerAsync(certificate);
+                    var reader = new StreamReader(tls, Encoding.ASCII);
+                    var requestLine = await reader.ReadLineAsync();
+                    if (requestLine == null)
+                    {
+                        return;
+                    }
+                    while (!string.IsNullOrEmpty(await reader.ReadLineAsync()))
+                    {
+                    }
+                    await tls.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+                    Console.WriteLine($"{DateTime.Now:HH:mm:ss} HTTPS {requestLine} 200");
+                }
+                catch (Exception e) when (e is IOException || e is System.Security.Authentication.AuthenticationException)
+                {
+                }
             }
         }
 
@@ -392,10 +465,6 @@ namespace EnrollmentStandIn
             {
                 return Error(400, $"{Pair(instrument)}: data collection is not supported");
             }
-            if (rds && !HasRemoteSupport(instrument))
-            {
-                return Error(400, $"{Pair(instrument)}: remote support is not available");
-            }
             Record("components", instrument, body);
 
             var brokerUrl = $"{BaseUrl}/broker/{instrument.ConnectId}";
@@ -449,10 +518,6 @@ namespace EnrollmentStandIn
             if (!_data.Regions.Exists(r => r.TvGroupName == group))
             {
                 return Error(400, $"{Pair(caller.Instrument)}: no remote-support group '{group}'");
-            }
-            if (!HasRemoteSupport(caller.Instrument))
-            {
-                return Error(400, $"{Pair(caller.Instrument)}: remote support is not available");
             }
             Record("tvgroups", caller.Instrument, body);
             return new Reply(200, null, null, $"{Pair(caller.Instrument)}: remote-support id {remoteId} assigned to {group}");

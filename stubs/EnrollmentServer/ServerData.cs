@@ -1,3 +1,5 @@
+// Reader of the enrollment server stand-in's data file, EnrollmentServerData.json: the classes its
+// JSON is read into.
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 
