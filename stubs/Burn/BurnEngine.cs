@@ -17,7 +17,7 @@ namespace BurnStandIn
         private const int E_MOREDATA = unchecked((int)0x800700EA);
         private const int E_NOTFOUND = unchecked((int)0x80070490);
 
-        private readonly Dictionary<string, object> _variables = new Dictionary<string, object>();
+        private readonly Dictionary<string, string> _variables = new Dictionary<string, string>();
 
         public List<KeyValuePair<LogLevel, string>> LogLines { get; } = new List<KeyValuePair<LogLevel, string>>();
         public List<LaunchAction> PlannedActions { get; } = new List<LaunchAction>();
@@ -32,11 +32,14 @@ namespace BurnStandIn
 
         public int GetVariableString(string name, IntPtr value, ref int capacity)
         {
-            if (!TryGet(name, out var stored))
+            string text;
+            lock (_variables)
             {
-                return E_NOTFOUND;
+                if (!_variables.TryGetValue(name, out text) || text == null)
+                {
+                    return E_NOTFOUND;
+                }
             }
-            var text = Convert.ToString(stored);
             if (value == IntPtr.Zero || capacity <= text.Length)
             {
                 capacity = text.Length + 1;
@@ -50,7 +53,10 @@ namespace BurnStandIn
 
         public void SetVariableString(string name, IntPtr value)
         {
-            Set(name, value == IntPtr.Zero ? null : Marshal.PtrToStringUni(value));
+            lock (_variables)
+            {
+                _variables[name] = value == IntPtr.Zero ? null : Marshal.PtrToStringUni(value);
+            }
         }
 
         public void Detect(IntPtr hwndParent)
@@ -77,22 +83,6 @@ namespace BurnStandIn
 
         public void Quit(int exitCode)
         {
-        }
-
-        private bool TryGet(string name, out object value)
-        {
-            lock (_variables)
-            {
-                return _variables.TryGetValue(name, out value) && value != null;
-            }
-        }
-
-        private void Set(string name, object value)
-        {
-            lock (_variables)
-            {
-                _variables[name] = value;
-            }
         }
 
         public int GetVariableNumeric(string name, out long value) => throw new NotSupportedException();
