@@ -66,6 +66,7 @@ namespace ConnectBA.NetworkChecker
             var hostPatterns = configLoader.GetHosts();
             
             var expandedHosts = new List<string>();
+            var sourcePatterns = new Dictionary<string, string>();
             foreach (var pattern in hostPatterns)
             {
                 if (pattern.Contains("*"))
@@ -89,6 +90,7 @@ namespace ConnectBA.NetworkChecker
                         for (int i = 1; i <= 15; i++)
                         {
                             expandedHosts.Add($"{baseName}{i}.teamviewer.com");
+                            sourcePatterns[$"{baseName}{i}.teamviewer.com"] = pattern;
                         }
                     }
                 }
@@ -107,7 +109,8 @@ namespace ConnectBA.NetworkChecker
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                // Determine profile lookup key: cluster keys for any router/master pass
+                // Determine profile lookup key: cluster keys for any router/master pass, the
+                // wildcard pattern for the other numbered hosts
                 string profileKey = null;
                 bool isRouter = false, isMaster = false, isRlbRouter = false;
                 if (hostOrPattern.StartsWith("router") && hostOrPattern.EndsWith(".teamviewer.com"))
@@ -130,7 +133,7 @@ namespace ConnectBA.NetworkChecker
                 }
                 else
                 {
-                    profileKey = hostOrPattern;
+                    profileKey = sourcePatterns.TryGetValue(hostOrPattern, out var sourcePattern) ? sourcePattern : hostOrPattern;
                 }
 
                 if (!hostPatterns.Contains(profileKey))

@@ -12,7 +12,7 @@ namespace ConnectBA.Tests;
 /// <summary>
 /// The connectivity check as the wizard runs it: a network mapper reply, a ProfileManager and the
 /// saved proxy settings. Every host is on this machine: 127.0.0.x literals and localhost, whose
-/// port 443 is closed, and a listener that answers CONNECT as a trusted proxy would.
+/// port 443 is closed, and listeners that stand in for a trusted proxy.
 /// </summary>
 public class NetworkCheckTests : IDisposable
 {
@@ -40,11 +40,18 @@ public class NetworkCheckTests : IDisposable
     {
         public List<string> Lines { get; } = new List<string>();
 
+        /// <summary>A line starting with this ends the check, as a cancel would.</summary>
+        public string StopAt { get; set; }
+
         public void Log(string message)
         {
             lock (Lines)
             {
                 Lines.Add(message);
+            }
+            if (StopAt != null && message.StartsWith(StopAt))
+            {
+                throw new OperationCanceledException(message);
             }
         }
     }
@@ -130,17 +137,37 @@ public class NetworkCheckTests : IDisposable
     }
 
     [Fact]
-    public void WildcardPatternIsExpandedToFifteenHostsWhichNeedTheirOwnProfileEntries()
+    public void NumberedHostsOfAWildcardPatternAreMeasuredWithThePatternsExpectations()
     {
-        // The expanded names have no entry of their own, so the check skips them without a
-        // network call.
-        var results = Check("""
-            "x*.teamviewer.com": { "Category": "teamviewer", "NoProxy": { "Network": "CONN OK" } }
-            """);
+        // Every numbered host is a name under teamviewer.com, which no test may look up, so the
+        // check is stopped as the first one is about to be measured.
+        _logger.StopAt = "--- Testing:";
 
-        Assert.Empty(results);
-        var skipped = _logger.Lines.Where(l => l.StartsWith("Warning: Could not find expected profile")).ToList();
-        Assert.Equal(Enumerable.Range(1, 15).Select(i => $"x{i}.teamviewer.com"),
-            skipped.Select(l => l.Split('\'')[1]));
+        Assert.Throws<OperationCanceledException>(() => Check("""
+            "x*.teamviewer.com": { "Category": "teamviewer", "NoProxy": { "Network": "CONN OK" } }
+            """));
+
+        Assert.DoesNotContain(_logger.Lines, l => l.StartsWith("Warning"));
+        Assert.Equal("--- Testing: x1.teamviewer.com ---", _logger.Lines.Last());
+    }
+
+    [Fact]
+    public async Task ProxyThatNeverAnswersTheConnectFailsThePortTestWithinItsTimeout()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        ProxyHelper.SaveProxySettings(new ProxySettings { ProxyType = ProxyType.Manual, ProxyAddress = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port });
+        var silent = listener.AcceptTcpClientAsync();
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+
+        var test = Task.Run(() => TcpPortTester.TestPortWithSmartProxy("127.0.0.1", 443, 1, null, "localhost"));
+        bool finished = await Task.WhenAny(test, Task.Delay(5000)) == test;
+        watch.Stop();
+        (await silent).Close();
+        listener.Stop();
+
+        Assert.True(finished, "the port test still waits for the proxy's reply");
+        Assert.False(await test);
+        Assert.InRange(watch.Elapsed.TotalSeconds, 0.9, 5);
     }
 }

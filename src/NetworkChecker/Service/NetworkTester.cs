@@ -80,8 +80,10 @@ namespace ConnectBA.NetworkChecker.Service
             }
             catch (WebException ex)
             {
+                var statusCode = (ex.Response as HttpWebResponse)?.StatusCode;
+                ex.Response?.Close();
                 // Check if it's a proxy authentication error (HTTP 407)
-                if (ex.Response != null && ((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
+                if (statusCode == HttpStatusCode.ProxyAuthenticationRequired)
                 { 
                     if (logger != null) logger(" -> Proxy requires authentication (HTTP 407 detected)."); 
                     return true; // 407 response means auth is required
@@ -298,6 +300,7 @@ namespace ConnectBA.NetworkChecker.Service
             }
             catch (WebException ex)
             {
+                ex.Response?.Close();
                 var status = ex.Status.ToString();
                 if (logger != null) logger($"[SSL] {hostName} → WebException Status={status} Msg={ex.Message}");
                 if (validFailures.Contains(status))

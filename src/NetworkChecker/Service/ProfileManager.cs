@@ -37,10 +37,10 @@ namespace ConnectBA.NetworkChecker.Service
             {
                 throw new InvalidOperationException("Config not loaded.");
             }
-            // A missing status counts as enabled, and the comparison ignores case, so "Disabled"
-            // also drops a host. Wildcard keys are returned as written.
+            // A missing status or a null entry counts as enabled, and the comparison ignores
+            // case, so "Disabled" also drops a host. Wildcard keys are returned as written.
             return config.Hosts
-                .Where(h => (h.Value.Status?.ToLower() ?? "enabled") != "disabled")
+                .Where(h => (h.Value?.Status?.ToLower() ?? "enabled") != "disabled")
                 .Select(h => h.Key)
                 .ToList();
         }

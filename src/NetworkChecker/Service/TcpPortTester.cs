@@ -20,7 +20,7 @@ namespace ConnectBA.NetworkChecker.Service
         /// </summary>
         /// <param name="targetHost">The host that the TCP test ultimately verifies (the trusted proxy host or direct target)</param>
         /// <param name="port">Port to check (typically 443)</param>
-        /// <param name="timeoutSeconds">Connection timeout</param>
+        /// <param name="timeoutSeconds">Connection timeout, and the wait for the proxy's reply to CONNECT</param>
         /// <param name="proxyCredential">Credentials to use for authentication if proxy is requesting it</param>
         /// <param name="originalHost">The original host client was trying to reach (for proper bypass resolution)</param>
         /// <param name="logger">Optional logger for debugging (receives detailed connection messages)</param>
@@ -96,10 +96,10 @@ namespace ConnectBA.NetworkChecker.Service
                                     {
                                         var hp = target.Split(':');
                                         proxyHost = hp[0];
-                                        // Falls back to 8080 when no port is given; a non-numeric
-                                        // port throws and is swallowed below, so the test runs
-                                        // direct.
-                                        proxyPort = hp.Length > 1 ? int.Parse(hp[1]) : 8080;
+                                        // Falls back to 8080 when no port is given; a port part
+                                        // that is not a number, e.g. after a scheme, turns the
+                                        // proxy off, so the test runs direct.
+                                        useProxy = int.TryParse(hp.Length > 1 ? hp[1] : "8080", out proxyPort);
                                     }
                                 }
                             }
@@ -150,6 +150,7 @@ namespace ConnectBA.NetworkChecker.Service
                     if (useProxy)
                     {
                         // Since we used a proxy, we must perform an HTTP CONNECT handshake and validate a 200 OK
+                        client.ReceiveTimeout = timeoutSeconds * 1000;
                         nativeOk = PerformProxyConnect(client, originalHost ?? targetHost, port, proxyCredential);
                         if (logger != null)
                             logger($"[TCP] CONNECT tunnel → {(nativeOk ? "SUCCESS" : "FAIL (CONNECT rejected)")}");
