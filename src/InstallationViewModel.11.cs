@@ -187,7 +187,7 @@ namespace ConnectBA
 
 				var config = JsonConvert.DeserializeObject<NetworkChecker.Models.Config>(jsonConfig);
 				enabledHosts = config?.Hosts?
-					.Where(kvp => (kvp.Value.Status?.ToLower() ?? "enabled") != "disabled")
+					.Where(kvp => (kvp.Value?.Status?.ToLower() ?? "enabled") != "disabled")
 					.Select(kvp => kvp.Key).ToList() ?? enabledHosts;
 			}
 
