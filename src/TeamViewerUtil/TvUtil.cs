@@ -387,7 +387,7 @@ namespace ConnectBA.TeamViewerUtil
                 ProxyFramework.Helpers.ProxyHelper.ApplySavedProxyToHttpWebRequest(request);
                 request.Timeout = timeoutSeconds * 1000; // Convert to milliseconds
                 request.Method = "GET";
-                HttpWebResponse response = (HttpWebResponse)await request.GetResponseAsync();
+                using HttpWebResponse response = (HttpWebResponse)await request.GetResponseAsync();
                 checkResult = response.StatusCode == HttpStatusCode.OK;
             }
             catch (Exception ex)
@@ -1094,7 +1094,7 @@ namespace ConnectBA.TeamViewerUtil
         {
             try
             {
-                Process process = Process.Start(new ProcessStartInfo
+                using Process process = Process.Start(new ProcessStartInfo
                 {
                     FileName = fileName,
                     Arguments = arguments,
@@ -1103,7 +1103,11 @@ namespace ConnectBA.TeamViewerUtil
                     WindowStyle = ProcessWindowStyle.Hidden
                 });
 
-                process?.WaitForExit(60000 * timeOutInMin);
+                if (process != null && !process.WaitForExit(60000 * timeOutInMin))
+                {
+                    Log(LogLevel.Error, $"{errorMessage} Timed out after {timeOutInMin} min.");
+                    return false;
+                }
 
                 if (process?.ExitCode != 0)
                 {
@@ -1142,7 +1146,8 @@ namespace ConnectBA.TeamViewerUtil
             foreach (char c in chars)
             {
 
-                sb.AppendFormat("{0:x2},00,", (byte)c);
+                // hex(1) holds UTF-16LE: the low byte, then the high byte.
+                sb.AppendFormat("{0:x2},{1:x2},", c & 0xFF, c >> 8);
             }
             sb.Append("00,00");
 
