@@ -22,8 +22,8 @@ namespace ConnectBA
     {
 
         /// <summary>
-        /// The response is disposed after parsing. A null response from a network failure reaches
-        /// the parser and fails there.
+        /// The response is disposed after parsing. A network failure with no response throws its
+        /// WebException from GetEnrollmentServer before anything is parsed.
         /// </summary>
         public static async Task<T> GetEnrollmentServer<T>(string uri)
         {
@@ -36,21 +36,27 @@ namespace ConnectBA
         /// <summary>
         /// A WebException is caught and turned into its response, so an HTTP error status comes
         /// back to the caller instead of throwing. When there is no response at all (DNS, timeout),
-        /// the result is null and the log records "NoResponse".
+        /// the log records "NoResponse" and the WebException is rethrown, as POST does.
         /// </summary>
         public static async Task<HttpWebResponse> GetEnrollmentServer(string uri)
         {
             var request = CreateGetEnrollmentServerRequest(uri);
 
             HttpWebResponse response;
+            WebException failure = null;
             var sw = Stopwatch.StartNew();
             try
             {
-                response = (HttpWebResponse)await request.GetResponseAsync();
+                // An asynchronous request ignores request.Timeout, so it is aborted when that runs out.
+                var responseTask = request.GetResponseAsync();
+                if (await Task.WhenAny(responseTask, Task.Delay(request.Timeout)) != responseTask)
+                    request.Abort();
+                response = (HttpWebResponse)await responseTask;
             }
             catch (WebException e)
             {
                 response = (HttpWebResponse)e.Response;
+                failure = e;
             }
             sw.Stop();
 
@@ -65,6 +71,8 @@ namespace ConnectBA
                 sw.Elapsed.TotalSeconds,
                 "Enrollment");
 
+            if (response == null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
             return response;
         }
 
@@ -154,7 +162,12 @@ namespace ConnectBA
             var sw = Stopwatch.StartNew();
             try
             {
-                response = (HttpWebResponse)await CreatePostEnrollmentServerRequest(uri, token, parameters).GetResponseAsync();
+                var request = CreatePostEnrollmentServerRequest(uri, token, parameters);
+                // As for GET, the asynchronous wait is aborted when request.Timeout runs out.
+                var responseTask = request.GetResponseAsync();
+                if (await Task.WhenAny(responseTask, Task.Delay(request.Timeout)) != responseTask)
+                    request.Abort();
+                response = (HttpWebResponse)await responseTask;
                 sw.Stop();
 
                 ConnectBootstrapper.Model?.Engine?.Log(
@@ -280,7 +293,7 @@ namespace ConnectBA
                 ConnectBA.Logging.SecureLogger.Log(LogLevel.Verbose, $"Received enrollment server response, length: {jsonResponse?.Length ?? 0} characters", "Enrollment");
 
                 // If the body is empty, this returns the default of T. For a reference type that
-                // is null, and AppendStatusCode then fails when it sets a property on it.
+                // is null, which AppendStatusCode leaves as it is.
                 T responseValue = JsonConvert.DeserializeObject<T>(jsonResponse);
                 AppendStatusCode(responseValue, response);
                 return responseValue;
@@ -294,7 +307,7 @@ namespace ConnectBA
         private static void AppendStatusCode<T>(T responseValue, HttpWebResponse response)
         {
             var statusCodeProperty = typeof(T).GetProperty("StatusCode");
-            if (statusCodeProperty != null && statusCodeProperty.PropertyType == typeof(HttpStatusCode))
+            if (responseValue != null && statusCodeProperty != null && statusCodeProperty.PropertyType == typeof(HttpStatusCode))
             {
                 statusCodeProperty.SetValue(responseValue, response.StatusCode);
             }

@@ -121,16 +121,15 @@ namespace ConnectBA
 
         /// <summary>
         /// Adjusts the requested state of packages while the engine plans them.
-        /// Suppresses packages when MbaNetfxPackageId is set, and requests the selected
+        /// Suppresses the package that MbaNetfxPackageId names, and requests the selected
         /// SyncClient and TeamViewer packages during an install or modify plan.
         /// </summary>
         public void HandlePlanPackageBegin(PlanPackageBeginEventArgs e)
         {
-            // Any package plan is cleared to None while this variable exists, whatever its value.
-            // The component checks below run afterwards and can set SyncClient or TeamViewer back
-            // to Present.
+            // The package that this variable names (the managed host's .NET prerequisite) is
+            // cleared to None; the other packages keep their plan.
             bool? isDataSyncOnly = ConnectBootstrapper.Model?.Engine?.StringVariables.Contains("MbaNetfxPackageId");
-            if (isDataSyncOnly == true)
+            if (isDataSyncOnly == true && e.PackageId == ConnectBootstrapper.Model.Engine.StringVariables["MbaNetfxPackageId"])
             {
                 e.State = RequestState.None;
             }
@@ -284,11 +283,13 @@ namespace ConnectBA
         {
             // Define config folder path (source extracted in ZIP)
             string sourceConfigsFolderPath = Path.Combine(ApplicationData, DefaultConfigFolder);
+            // A config folder that was never made or is already gone leaves nothing to remove.
+            if (!Directory.Exists(sourceConfigsFolderPath))
+                return;
 
             // Remove configuration files during cleanup
             File.Delete(Path.Combine(sourceConfigsFolderPath, AppsettingsFileName));
-            // File.Delete does not throw when the file is absent; it still throws if the config
-            // folder itself does not exist.
+            // File.Delete does not throw when the file is absent.
             File.Delete(Path.Combine(sourceConfigsFolderPath, InstrumentJsonFileName));
 
             // Clean up network mapper cache file (optional - cache will be regenerated if deleted)

@@ -161,20 +161,29 @@ namespace ConnectBA
                 // 1. Validate environment and country selection
                 var environmentValidation = await ValidateEnvironmentAndCountryAsync(cancellationToken);
                 // A null result means no country was selected or the region lookup failed. The
-                // reason has already been logged, so the check stops quietly and the results stay
-                // hidden.
+                // reason has already been logged, so the check stops quietly: the progress
+                // indicator goes off and the results stay hidden.
                 if (environmentValidation == null)
+                {
+                    IsConnectivityCheckInProgress = false;
+                    ConnectivityCheckProgressText = string.Empty;
                     return false;
+                }
                 
                 string environment = environmentValidation.Environment;
                 string regionCode = environmentValidation.RegionCode;
                 
                 // 2. Load network mapper configuration
                 string jsonConfig = await LoadNetworkMapperJsonAsync(environment, regionCode, cancellationToken);
-                // Null means the mapper load threw an exception. When the API fails but the cache
-                // succeeds, the JSON is still returned and the check goes on with cached hosts.
+                // Null means the mapper load threw an exception; the check stops as above. When
+                // the API fails but the cache succeeds, the JSON is still returned and the check
+                // goes on with cached hosts.
                 if (jsonConfig == null)
+                {
+                    IsConnectivityCheckInProgress = false;
+                    ConnectivityCheckProgressText = string.Empty;
                     return false;
+                }
                 
                 // 2. Check and configure proxy authentication
                 var proxyAuthResult = await 

@@ -338,8 +338,10 @@ namespace ConnectBA
             {
                 // Request was cancelled
                 ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Verbose, "IOThub access check task was canceled");
-                // HttpClient reports its own 10-second timeout as TaskCanceledException as well,
-                // so a slow host surfaces here as cancellation rather than as false.
+                // HttpClient reports its own 10-second timeout as TaskCanceledException as well;
+                // with no cancellation requested that is a slow host, so the check is false.
+                if (!cancellationToken.IsCancellationRequested)
+                    return false;
                 throw new OperationCanceledException(cancellationToken);
             }
             catch (OperationCanceledException)

@@ -488,7 +488,7 @@ namespace ConnectBA
                 // A 400 means the name or email was rejected. It is reported without marking the
                 // root failed, so the user can correct the contact fields. Any other non-OK status
                 // is a fatal installation failure.
-                var response = Enrollment.PostEnrollmentServer($"{_enrollmentServer}/enrollments/customerinfo", Token, ConsentParameters);
+                using var response = Enrollment.PostEnrollmentServer($"{_enrollmentServer}/enrollments/customerinfo", Token, ConsentParameters);
                 if (response.StatusCode != HttpStatusCode.OK)
                 {
                     if (response.StatusCode == HttpStatusCode.BadRequest)

@@ -524,7 +524,8 @@ namespace ConnectBA
                         IsRequestCompleted = true
                     );
 
-                    if (Root.InstallState == InstallationState.Failed)
+                    // A failed uninstall keeps the "Uninstallation failed" text set above.
+                    if (Root.InstallState == InstallationState.Failed && !IsPlanningUninstall)
                     {
                         Root.ProgressViewModel.CompleteProgress(Root.Failed ? "Installation failed" : "Installation completed with errors");
                     }

@@ -367,6 +367,7 @@ namespace ConnectBA
                 // Completing the request switches the wizard from page views to the close and
                 // result views, so those derived flags are raised here.
                 OnPropertyChanged(
+                    nameof(IsRequestCompleted),
                     nameof(IsCloseVisible),
                     nameof(IsResultViewVisible),
                     nameof(IsComponentResultViewVisible),
@@ -505,11 +506,13 @@ namespace ConnectBA
         protected bool SetThreadSafePropertyWithLogging<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
         {
             bool changed;
+            T oldValue;
             lock (this)
             {
                 if (EqualityComparer<T>.Default.Equals(field, value))
                     return false;
                     
+                oldValue = field;
                 field = value;
                 changed = true;
             }
@@ -518,7 +521,7 @@ namespace ConnectBA
             if (changed)
             {
                 // Log with sensitive data masking
-                SecureLogger.LogPropertyChange(propertyName, field, value);
+                SecureLogger.LogPropertyChange(propertyName, oldValue, value);
                 OnPropertyChanged(propertyName);
             }
             

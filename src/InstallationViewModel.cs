@@ -211,10 +211,11 @@ namespace ConnectBA
 
                     LogZipHelper.InitializeSession();
                     InstallSettings.SaveSettings(this);
-                    await OnInstall();
-                    // _isPlanning is set only after OnInstall completes. An exception before this
-                    // point leaves it false, so the user can try again.
+                    // _isPlanning is set before OnInstall is awaited, so a click while it waits
+                    // for competing installers returns above. An exception clears it below, so the
+                    // user can try again.
                     _isPlanning = true;
+                    await OnInstall();
                     if (_isModifing)
                         ConnectBootstrapper.Plan(LaunchAction.Modify);
                     else
@@ -321,6 +322,7 @@ namespace ConnectBA
             {
                 ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Error, "Error in UninstallCommand: " + ex.Message);
                 ResetUiState();
+                _isPlanning = false;
             }
         }, param => IsModifyViewVisible);
 
@@ -392,6 +394,14 @@ namespace ConnectBA
                 }
 
             } while (retry && attempt <= 2);
+
+            // Still retrying after the last proxy dialog: the proxy keeps refusing, so the wizard
+            // stays on the modify view.
+            if (retry)
+            {
+                ShowErrorMessageBox(GetResource("NetworkError"));
+                return;
+            }
 
             // _isModifing hides the modify view (IsModifyViewVisible) and changes how Back,
             // Install and the result flags behave.

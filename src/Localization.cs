@@ -34,8 +34,9 @@ namespace ConnectBA
                 return;
             }
 
-            // Break circular binding
-            if (dependencyObject.ReadLocalValue(ResourceProperty).GetType().Name == "ResourceReferenceExpression")
+            // Break circular binding; a value cleared to null has no key to look up
+            var localValue = dependencyObject.ReadLocalValue(ResourceProperty);
+            if (localValue == null || localValue.GetType().Name == "ResourceReferenceExpression")
             {
                 return;
             }

@@ -351,8 +351,9 @@ namespace ConnectBA
                 LogLevel.Verbose,
                 string.Format(CultureInfo.InvariantCulture, Resources.LogExecuteComplete, e.Status));
 
-            // Check if we're doing an uninstall (not upgrade) and ensure TeamViewer gets uninstalled
-            if (ConnectBootstrapper.Model?.PlannedAction == LaunchAction.Uninstall)
+            // Check if we're doing an uninstall (not upgrade) that succeeded and ensure TeamViewer
+            // gets uninstalled; a failed or cancelled removal leaves the bundle and the tool in place
+            if (ConnectBootstrapper.Model?.PlannedAction == LaunchAction.Uninstall && Hresult.Succeeded(e.Status))
             {
                 // Check if this is an upgrade scenario by examining the relation type
                 if (ConnectBootstrapper.Model?.Command.Relation == RelationType.Upgrade)
@@ -367,7 +368,7 @@ namespace ConnectBA
 
                 try
                 {
-                    // Every step below runs only when the bundle is being removed and the removal
+                    // Every step below runs only when the bundle was removed and the removal
                     // is not part of an upgrade; when the tool is not installed, nothing is
                     // copied, zipped or uninstalled and no cleanup message is written.
                     if (TvUtil.IsTeamViewerInstalled())

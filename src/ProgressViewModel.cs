@@ -151,7 +151,8 @@ namespace ConnectBA
             Message = _isUninstallOperation ?
                 InstallationViewModel.GetResource("PlanningUninstallation") :
                 InstallationViewModel.GetResource("PlanningInstallation");
-            Progress = 0;
+            // _progress was zeroed above, so the setter would see no change; the bar is told here.
+            OnPropertyChanged(nameof(Progress));
         }
 
         /// <summary>
@@ -236,7 +237,7 @@ namespace ConnectBA
             Message = _isUninstallOperation ?
                 InstallationViewModel.GetResource("PreparingUninstallation") :
                 InstallationViewModel.GetResource("PreparingInstallation");
-            Progress = 0; // Ensure we start at 0
+            OnPropertyChanged(nameof(Progress)); // Ensure we start at 0: _progress was zeroed above
         }
 
         private void CacheAcquireProgress(object sender, CacheAcquireProgressEventArgs e)

@@ -340,7 +340,9 @@ public static class LogZipHelper
                     
                     return true; // Success
                 }
-                catch (IOException ioEx) when (ioEx.Message.Contains("being used by another process"))
+                // Matched by the sharing-violation code (ERROR_SHARING_VIOLATION, 32) rather than
+                // the message, which the display language translates.
+                catch (IOException ioEx) when ((ioEx.HResult & 0xFFFF) == 32)
                 {
                     // With 3 attempts and 500 ms between them, a locked file delays the whole zip
                     // by at most about one second.

@@ -138,7 +138,9 @@ namespace ConnectBA.Helpers;
                                 (commandLine.IndexOf("OblerelConnect", StringComparison.OrdinalIgnoreCase) < 0 && 
                                  commandLine.IndexOf("NotificationClient", StringComparison.OrdinalIgnoreCase) < 0))
                             {
-                                // Found a potentially competing MSI process
+                                // Found a potentially competing MSI process; the finally below
+                                // disposes this one, the rest are disposed here
+                                foreach (var other in msiProcesses) other.Dispose();
                                 return true;
                             }
                         }

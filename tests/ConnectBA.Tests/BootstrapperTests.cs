@@ -21,12 +21,37 @@ public class BootstrapperTests
     }
 
     [Fact]
-    public void PlanRecordsThePlannedActionBeforeAskingTheEngine()
+    public void PlanRecordsThePlannedActionAndPlansAwayOnlyTheNetfxPrerequisite()
     {
         ConnectBootstrapper.Plan(LaunchAction.Uninstall);
 
         Assert.Equal(LaunchAction.Uninstall, _model.PlannedAction);
         Assert.Equal(new[] { LaunchAction.Uninstall }, _burn.PlannedActions);
+
+        // Burn asks the bootstrapper for each package; the view models answer as in Run.
+        _ = new RootViewModel();
+        _model.Engine.StringVariables["MbaNetfxPackageId"] = "NetFx48Web";
+        var netfx = RequestState.Present;
+        var syncClient = RequestState.Present;
+        ((IBootstrapperApplication)_model.Bootstrapper).OnPlanPackageBegin("NetFx48Web", ref netfx);
+        ((IBootstrapperApplication)_model.Bootstrapper).OnPlanPackageBegin("SyncClientInstaller", ref syncClient);
+        Assert.Equal(RequestState.None, netfx);
+        Assert.Equal(RequestState.Present, syncClient);
+    }
+
+    [Fact]
+    public void UninstallRemovesTheConfigFilesAndTheirFolderAndFindsNothingToDoOnceItIsGone()
+    {
+        var config = Path.Combine(InstallationViewModel.ApplicationData, "config");
+        Directory.CreateDirectory(config);
+        File.WriteAllText(Path.Combine(config, "appsettings.sync.json"), "{}");
+        File.WriteAllText(Path.Combine(config, "instrument.json"), "{}");
+        var installation = new RootViewModel().InstallationViewModel;
+
+        installation.UninstallAppSettingsAndInstrumentFile();
+
+        Assert.False(Directory.Exists(config));
+        installation.UninstallAppSettingsAndInstrumentFile();
     }
 
     [Theory]

@@ -20,12 +20,17 @@ public sealed class EnrollmentTests : IDisposable
 
     public EnrollmentTests()
     {
+        _server.Start(FreePort());
+        _api = _server.BaseUrl + "/api/v3";
+    }
+
+    private static int FreePort()
+    {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        _server.Start(port);
-        _api = _server.BaseUrl + "/api/v3";
+        return port;
     }
 
     public void Dispose()
@@ -135,6 +140,10 @@ public sealed class EnrollmentTests : IDisposable
         var reply = await Enrollment.GetEnrollmentServer<IoTHubReply>(_api + "/enrollments/iothubUrl");
 
         Assert.StartsWith(_server.BaseUrl, reply.IoTHubUrl);
+
+        // Where nothing answers there is no HTTP response: its WebException reaches the caller,
+        // which DecodeException reads as a network error.
+        await Assert.ThrowsAsync<WebException>(() => Enrollment.GetEnrollmentServer<IoTHubReply>($"http://127.0.0.1:{FreePort()}/enrollments/iothubUrl"));
     }
 
     [Fact]
