@@ -47,11 +47,7 @@ namespace ConnectBA
             var sw = Stopwatch.StartNew();
             try
             {
-                // An asynchronous request ignores request.Timeout, so it is aborted when that runs out.
-                var responseTask = request.GetResponseAsync();
-                if (await Task.WhenAny(responseTask, Task.Delay(request.Timeout)) != responseTask)
-                    request.Abort();
-                response = (HttpWebResponse)await responseTask;
+                response = (HttpWebResponse)await GetResponseWithinTimeoutAsync(request);
             }
             catch (WebException e)
             {
@@ -74,6 +70,17 @@ namespace ConnectBA
             if (response == null)
                 System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
             return response;
+        }
+
+        /// <summary>
+        /// An asynchronous request ignores request.Timeout, so it is aborted when that runs out.
+        /// </summary>
+        private static async Task<WebResponse> GetResponseWithinTimeoutAsync(HttpWebRequest request)
+        {
+            var responseTask = request.GetResponseAsync();
+            if (await Task.WhenAny(responseTask, Task.Delay(request.Timeout)) != responseTask)
+                request.Abort();
+            return await responseTask;
         }
 
         private static HttpWebRequest CreateGetEnrollmentServerRequest(string uri)
@@ -162,12 +169,7 @@ namespace ConnectBA
             var sw = Stopwatch.StartNew();
             try
             {
-                var request = CreatePostEnrollmentServerRequest(uri, token, parameters);
-                // As for GET, the asynchronous wait is aborted when request.Timeout runs out.
-                var responseTask = request.GetResponseAsync();
-                if (await Task.WhenAny(responseTask, Task.Delay(request.Timeout)) != responseTask)
-                    request.Abort();
-                response = (HttpWebResponse)await responseTask;
+                response = (HttpWebResponse)await GetResponseWithinTimeoutAsync(CreatePostEnrollmentServerRequest(uri, token, parameters));
                 sw.Stop();
 
                 ConnectBootstrapper.Model?.Engine?.Log(
