@@ -26,7 +26,7 @@ namespace ConnectBA.NetworkChecker.Service
         /// <param name="logger">Optional logger for debugging (receives detailed connection messages)</param>
         public static bool TestPortWithSmartProxy(string targetHost, int port = 443, int timeoutSeconds = 10, NetworkCredential proxyCredential = null, string originalHost = null, Action<string> logger = null)
         {
-            bool nativeOk = false;
+            bool portReachable = false;
             bool useProxy = false;
             string proxyHost = "";
             int proxyPort = 0;
@@ -151,13 +151,13 @@ namespace ConnectBA.NetworkChecker.Service
                     {
                         // Since we used a proxy, we must perform an HTTP CONNECT handshake and validate a 200 OK
                         client.ReceiveTimeout = timeoutSeconds * 1000;
-                        nativeOk = PerformProxyConnect(client, originalHost ?? targetHost, port, proxyCredential);
+                        portReachable = PerformProxyConnect(client, originalHost ?? targetHost, port, proxyCredential);
                         if (logger != null)
-                            logger($"[TCP] CONNECT tunnel → {(nativeOk ? "SUCCESS" : "FAIL (CONNECT rejected)")}");
+                            logger($"[TCP] CONNECT tunnel → {(portReachable ? "SUCCESS" : "FAIL (CONNECT rejected)")}");
                     }
                     else
                     {
-                        nativeOk = true; // Direct socket connected perfectly
+                        portReachable = true; // Direct socket connected perfectly
                         if (logger != null)
                             logger($"[TCP] Direct {connectToHost}:{connectToPort} → SUCCESS");
                     }
@@ -172,14 +172,14 @@ namespace ConnectBA.NetworkChecker.Service
             {
                 if (logger != null)
                     logger($"[TCP] {(useProxy ? proxyHost : targetHost)}:{(useProxy ? proxyPort : port)} → EXCEPTION: {ex.GetBaseException().Message}");
-                nativeOk = false;
+                portReachable = false;
             }
             finally
             {
                 try { if (client != null) client.Close(); } catch { }
             }
 
-            return nativeOk;
+            return portReachable;
         }
 
         /// <summary>
