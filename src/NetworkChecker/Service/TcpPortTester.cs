@@ -40,9 +40,9 @@ namespace ConnectBA.NetworkChecker.Service
                 // Read the saved proxy settings.
                 ProxySettings savedSettings = ProxyHelper.GetSavedProxySettings();
                 // Missing saved settings behave as no proxy, giving a direct connection.
-                ProxyType sType = savedSettings?.ProxyType ?? ProxyType.NoProxy;
+                ProxyType proxyMode = savedSettings?.ProxyType ?? ProxyType.NoProxy;
 
-                if (sType == ProxyType.TrustedProxy && !string.IsNullOrWhiteSpace(savedSettings?.ProxyAddress))
+                if (proxyMode == ProxyType.TrustedProxy && !string.IsNullOrWhiteSpace(savedSettings?.ProxyAddress))
                 {
                     // Config says: Trusted Proxy; use the configured proxy immediately
                     useProxy = true;
@@ -50,7 +50,7 @@ namespace ConnectBA.NetworkChecker.Service
                     // A port of zero or less falls back to 8080.
                     proxyPort = savedSettings.Port > 0 ? savedSettings.Port : 8080;
                 }
-                else if (sType == ProxyType.UseSystemProxy)
+                else if (proxyMode == ProxyType.UseSystemProxy)
                 {
                     // Config says: Use System Proxy; check if system proxy actually redirects this host
                     var testUri = new Uri($"https://{originalHost}:{port}");
