@@ -94,12 +94,12 @@ namespace ConnectBA.NetworkChecker.Service
 
                                     if (useProxy)
                                     {
-                                        var hp = target.Split(':');
-                                        proxyHost = hp[0];
+                                        var hostAndPort = target.Split(':');
+                                        proxyHost = hostAndPort[0];
                                         // Falls back to 8080 when no port is given; a port part
                                         // that is not a number, e.g. after a scheme, turns the
                                         // proxy off, so the test runs direct.
-                                        useProxy = int.TryParse(hp.Length > 1 ? hp[1] : "8080", out proxyPort);
+                                        useProxy = int.TryParse(hostAndPort.Length > 1 ? hostAndPort[1] : "8080", out proxyPort);
                                     }
                                 }
                             }
@@ -215,9 +215,9 @@ namespace ConnectBA.NetworkChecker.Service
             // rules except at the ends, which the loop below skips.
             var bypasses = System.Text.RegularExpressions.Regex.Split(proxyOverride, @"[; ]+");
             bool hasLoopback = false;
-            foreach (var b in bypasses)
+            foreach (var bypass in bypasses)
             {
-                if (b.Trim().Equals("<-loopback>", StringComparison.OrdinalIgnoreCase))
+                if (bypass.Trim().Equals("<-loopback>", StringComparison.OrdinalIgnoreCase))
                 {
                     hasLoopback = true;
                     break;
@@ -235,9 +235,9 @@ namespace ConnectBA.NetworkChecker.Service
                 }
             }
 
-            foreach (var b in bypasses)
+            foreach (var bypass in bypasses)
             {
-                var rule = b.Trim();
+                var rule = bypass.Trim();
                 if (string.IsNullOrWhiteSpace(rule)) continue;
 
                 if (rule.Equals("<-loopback>", StringComparison.OrdinalIgnoreCase))
