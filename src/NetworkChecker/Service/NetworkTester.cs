@@ -246,7 +246,7 @@ namespace ConnectBA.NetworkChecker.Service
                 var proxyMode = savedProxySettings?.ProxyType ?? ProxyFramework.Models.ProxyType.NoProxy;
                 var webProxy = WebRequest.GetSystemWebProxy();
                 bool bypassProxy;
-                Uri proxyUriTest = null;
+                Uri proxyUri = null;
                 string registryProxyServer = null;
                 if (proxyMode == ProxyFramework.Models.ProxyType.Manual)
                 {
@@ -267,8 +267,8 @@ namespace ConnectBA.NetworkChecker.Service
                     }
                     else
                     {
-                        proxyUriTest = webProxy.GetProxy(testUri);
-                        bypassProxy = (proxyUriTest == null || proxyUriTest.Host.Equals(testUri.Host, StringComparison.OrdinalIgnoreCase));
+                        proxyUri = webProxy.GetProxy(testUri);
+                        bypassProxy = (proxyUri == null || proxyUri.Host.Equals(testUri.Host, StringComparison.OrdinalIgnoreCase));
                     }
                 }
                 else
@@ -290,7 +290,7 @@ namespace ConnectBA.NetworkChecker.Service
                         proxyToUse.Credentials = proxyCredential;
                     }
                     request.Proxy = proxyToUse;
-                    if (logger != null) logger($"[SSL] {hostName} → proxy={proxyUriTest?.ToString() ?? registryProxyServer ?? "configured"}");
+                    if (logger != null) logger($"[SSL] {hostName} → proxy={proxyUri?.ToString() ?? registryProxyServer ?? "configured"}");
                 }
 
                 using (var response = (HttpWebResponse)request.GetResponse())
