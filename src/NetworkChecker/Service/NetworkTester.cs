@@ -257,7 +257,7 @@ namespace ConnectBA.NetworkChecker.Service
                     var manualProxyEnabled = false;
                     using (var regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
                     {
-                        manualProxyEnabled = (regKey?.GetValue("ProxyEnable") is int en) && en == 1;
+                        manualProxyEnabled = (regKey?.GetValue("ProxyEnable") is int enabled) && enabled == 1;
                         if (manualProxyEnabled)
                             registryProxyServer = regKey?.GetValue("ProxyServer") as string;
                     }
@@ -362,7 +362,7 @@ namespace ConnectBA.NetworkChecker.Service
                     var manualProxyEnabled = false;
                     using (var regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
                     {
-                        manualProxyEnabled = (regKey?.GetValue("ProxyEnable") is int en) && en == 1;
+                        manualProxyEnabled = (regKey?.GetValue("ProxyEnable") is int enabled) && enabled == 1;
                         if (manualProxyEnabled)
                             registryProxyServer = regKey?.GetValue("ProxyServer") as string;
                     }
