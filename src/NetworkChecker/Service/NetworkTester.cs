@@ -424,7 +424,7 @@ namespace ConnectBA.NetworkChecker.Service
                         // Other HTTP errors (404, 500, etc.)
                         connResult = $"HTTP {((int)statusCode)}";
                     }
-                    ((HttpWebResponse)ex.Response).Close();
+                    ex.Response.Close();
                 }
                 else
                 {
