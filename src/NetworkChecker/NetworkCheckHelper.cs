@@ -105,7 +105,7 @@ namespace ConnectBA.NetworkChecker
             bool masterClusterPassed = false;
             bool rlbRouterCNClusterPassed = false;
 
-            foreach (var hostOrPattern in expandedHosts)
+            foreach (var host in expandedHosts)
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
@@ -113,19 +113,19 @@ namespace ConnectBA.NetworkChecker
                 // wildcard pattern for the other numbered hosts
                 string profileKey = null;
                 bool isRouter = false, isMaster = false, isRlbRouter = false;
-                if (hostOrPattern.StartsWith("router") && hostOrPattern.EndsWith(".teamviewer.com"))
+                if (host.StartsWith("router") && host.EndsWith(".teamviewer.com"))
                 {
                     profileKey = "router*.teamviewer.com";
                     isRouter = true;
                     if (routerClusterPassed) continue;
                 }
-                else if (hostOrPattern.StartsWith("master") && hostOrPattern.EndsWith(".teamviewer.com"))
+                else if (host.StartsWith("master") && host.EndsWith(".teamviewer.com"))
                 {
                     profileKey = "master*.teamviewer.com";
                     isMaster = true;
                     if (masterClusterPassed) continue;
                 }
-                else if (hostOrPattern.EndsWith(".rlb.router.teamviewer.cn"))
+                else if (host.EndsWith(".rlb.router.teamviewer.cn"))
                 {
                     profileKey = "*.rlb.router.teamviewer.cn";
                     isRlbRouter = true;
@@ -133,30 +133,30 @@ namespace ConnectBA.NetworkChecker
                 }
                 else
                 {
-                    profileKey = sourcePatterns.TryGetValue(hostOrPattern, out var sourcePattern) ? sourcePattern : hostOrPattern;
+                    profileKey = sourcePatterns.TryGetValue(host, out var sourcePattern) ? sourcePattern : host;
                 }
 
                 if (!hostPatterns.Contains(profileKey))
                 {
-                    logger.Log($"Warning: Could not find expected profile for pattern '{profileKey}' (from host '{hostOrPattern}'). Skipping.");
+                    logger.Log($"Warning: Could not find expected profile for pattern '{profileKey}' (from host '{host}'). Skipping.");
                     continue;
                 }
 
                 var expected = configLoader.GetExpectedResult(profileKey);
-                logger.Log($"--- Testing: {hostOrPattern} ---");
+                logger.Log($"--- Testing: {host} ---");
 
-                var actual = NetworkTester.GetHostTestResult(hostOrPattern, proxyInfo.Credentials, cancellationToken,
+                var actual = NetworkTester.GetHostTestResult(host, proxyInfo.Credentials, cancellationToken,
                     new Action<string>(s => logger.Log(s)));
 
                 // Determine status BEFORE logging
                 var status = CalculateStatus(expected, actual);
                 
-                logger.Log($"--- Result:  {hostOrPattern} | IP={actual.IP} | Network={actual.Network} | SSL={actual.SSL} | Conn={actual.Connection} | Status={status} ---");
+                logger.Log($"--- Result:  {host} | IP={actual.IP} | Network={actual.Network} | SSL={actual.SSL} | Conn={actual.Connection} | Status={status} ---");
 
                 string category = configLoader.GetCategory(profileKey);
                 string statusType = configLoader.GetStatus(profileKey);
 
-                var result = new HostCheckResult(hostOrPattern, category, statusType, actual, expected, status);
+                var result = new HostCheckResult(host, category, statusType, actual, expected, status);
 
                 if (status == "OK")
                 {
