@@ -129,7 +129,7 @@ namespace ConnectBA.NetworkChecker.Service
                 using (var proc = Process.Start(psi))
                 {
                     string output = proc.StandardOutput.ReadToEnd();
-                    string error = proc.StandardError.ReadToEnd();
+                    proc.StandardError.ReadToEnd();
                     proc.WaitForExit(3000);
 
                     // Parse IPs from nslookup output
