@@ -203,7 +203,6 @@ namespace ConnectBA.TeamViewerUtil
             Log(LogLevel.Verbose,
                 string.Format(System.Globalization.CultureInfo.InvariantCulture, Properties.Resources.LogTvExeFound,
                     tvExePath));
-            string dbProp3 = tvExePath;
 
             var parameters = new Dictionary<string, string>
             {
@@ -256,10 +255,10 @@ namespace ConnectBA.TeamViewerUtil
             }
 
             ConnectBA.Logging.SecureLogger.Log(LogLevel.Verbose,
-                $"Executing TeamViewer assignment command: {dbProp3} assign --api-token [REDACTED] --reassign [PROXY-REDACTED]",
+                $"Executing TeamViewer assignment command: {tvExePath} assign --api-token [REDACTED] --reassign [PROXY-REDACTED]",
                 "TeamViewer");
 
-            return ExecuteTeamViewerAssignment(dbProp3, parameters);
+            return ExecuteTeamViewerAssignment(tvExePath, parameters);
         }
 
         private static bool ExecuteTeamViewerAssignment(string teamViewerPath, Dictionary<string, string> parameters)
