@@ -63,7 +63,7 @@ namespace ConnectBA.TeamViewerUtil
 
         private static string TvInstallDirectory => Path.Combine(Environment.GetFolderPath(Environment.Is64BitOperatingSystem ? Environment.SpecialFolder.ProgramFilesX86 : Environment.SpecialFolder.ProgramFiles), "TeamViewer");
 
-        private const string TeamViewerExePath = @"C:\Program Files (x86)\TeamViewer\uninstall.exe";
+        private const string TeamViewerUninstallExePath = @"C:\Program Files (x86)\TeamViewer\uninstall.exe";
 
         #endregion       
 
@@ -692,12 +692,12 @@ namespace ConnectBA.TeamViewerUtil
             // ========================================
             // PHASE 3: Legacy fallback - try old uninstall.exe path if exists
             // ========================================
-            if (File.Exists(TeamViewerExePath) && IsTeamViewerInstalled())
+            if (File.Exists(TeamViewerUninstallExePath) && IsTeamViewerInstalled())
             {
                 Log(LogLevel.Standard, $"UninstallAllTeamViewerInstallations: Fallback - trying standard TeamViewer uninstall.exe path...");
                 try
                 {
-                    ExecuteUninstallProcess(TeamViewerExePath, "/S", timeoutMs: 60000);
+                    ExecuteUninstallProcess(TeamViewerUninstallExePath, "/S", timeoutMs: 60000);
                 }
                 catch (Exception ex)
                 {
