@@ -466,19 +466,19 @@ namespace ConnectBA.TeamViewerUtil
                 try
                 {
                     using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-                    using (RegistryKey tvKey = baseKey.OpenSubKey(UNINSTALL_BRANCH, false))
+                    using (RegistryKey uninstallRegKey = baseKey.OpenSubKey(UNINSTALL_BRANCH, false))
                     {
-                        if (tvKey == null)
+                        if (uninstallRegKey == null)
                         {
                             Log(LogLevel.Verbose, $"FindAllTeamViewerInstallations: Uninstall branch not found for {view}");
                             continue;
                         }
                         
-                        foreach (string subKeyName in tvKey.GetSubKeyNames())
+                        foreach (string subKeyName in uninstallRegKey.GetSubKeyNames())
                         {
                             try
                             {
-                                using (RegistryKey tvSoftwareKey = tvKey.OpenSubKey(subKeyName, false))
+                                using (RegistryKey tvSoftwareKey = uninstallRegKey.OpenSubKey(subKeyName, false))
                                 {
                                     if (tvSoftwareKey == null) continue;
                                     
