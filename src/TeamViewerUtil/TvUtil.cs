@@ -1063,8 +1063,8 @@ namespace ConnectBA.TeamViewerUtil
             {
                 if (tvKey?.GetValue(owningCompanyNameValue) != null)
                 {
-                    string displayName = tvKey?.GetValue(owningCompanyNameValue)?.ToString().Trim(); ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Debug, $"OwningManagerCompanyName (default): {displayName}");
-                    return displayName.StartsWith(publisherName, StringComparison.OrdinalIgnoreCase);
+                    string owningCompanyName = tvKey?.GetValue(owningCompanyNameValue)?.ToString().Trim(); ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Debug, $"OwningManagerCompanyName (default): {owningCompanyName}");
+                    return owningCompanyName.StartsWith(publisherName, StringComparison.OrdinalIgnoreCase);
                 }
             }
 
@@ -1073,8 +1073,8 @@ namespace ConnectBA.TeamViewerUtil
             {
                 if (tvWow64Key?.GetValue(owningCompanyNameValue) != null)
                 {
-                    string displayName = tvWow64Key?.GetValue(owningCompanyNameValue)?.ToString().Trim(); ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Debug, $"OwningManagerCompanyName (x64): {displayName}");
-                    return displayName.StartsWith(publisherName, StringComparison.OrdinalIgnoreCase);
+                    string owningCompanyName = tvWow64Key?.GetValue(owningCompanyNameValue)?.ToString().Trim(); ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Debug, $"OwningManagerCompanyName (x64): {owningCompanyName}");
+                    return owningCompanyName.StartsWith(publisherName, StringComparison.OrdinalIgnoreCase);
                 }
             }
             return false;
