@@ -1141,8 +1141,7 @@ namespace ConnectBA.TeamViewerUtil
         public static string ToHex1(string input)
         {
             StringBuilder sb = new StringBuilder();
-            string chars = input;
-            foreach (char c in chars)
+            foreach (char c in input)
             {
 
                 // hex(1) holds UTF-16LE: the low byte, then the high byte.
