@@ -897,7 +897,7 @@ namespace ConnectBA.TeamViewerUtil
             return null;
         }
 
-        private static bool CheckTeamViewerRegistryLegacyVersion(RegistryKey key)
+        private static bool IsNewerThanTeamViewerRegistryLegacyVersion(RegistryKey key)
         {
             var installedVersion = new Version(FormatVersionNumber(key?.GetValue("Version")?.ToString().Trim()));
 
@@ -1083,7 +1083,7 @@ namespace ConnectBA.TeamViewerUtil
         private static bool CheckTeamViewerInstalled(RegistryKey key)
         {
             return key?.GetValue("InstallationRev") != null || 
-                   (key?.GetValue("Version") != null && CheckTeamViewerRegistryLegacyVersion(key));
+                   (key?.GetValue("Version") != null && IsNewerThanTeamViewerRegistryLegacyVersion(key));
         }
         private static void Log(LogLevel logLevel, string message)
         {
