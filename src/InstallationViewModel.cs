@@ -1064,7 +1064,7 @@ namespace ConnectBA
                 return false;
             }
 
-            return TvUtil.IsInstalledTeamViewerOwningByUs();
+            return TvUtil.IsInstalledTeamViewerOwnedByUs();
         }
 
         private static bool IsSyncClientInstalled()

@@ -951,8 +951,8 @@ namespace ConnectBA.TeamViewerUtil
             {
                 if (!IsTeamViewerInstalled()) return false;
                 var isHigherVersionInstalled = IsInstalledTeamViewerHigherVersion();
-                var isInstalledTvOwningByUs = IsInstalledTeamViewerOwningByUs();
-                if (isOblerelConnectInstalled && isInstalledTvOwningByUs) return false;
+                var isInstalledTvOwnedByUs = IsInstalledTeamViewerOwnedByUs();
+                if (isOblerelConnectInstalled && isInstalledTvOwnedByUs) return false;
                 if (isHigherVersionInstalled || IsLowerTeamViewerInstalled(isOblerelConnectInstalled)) return true;
                 return false;
             }
@@ -1055,7 +1055,7 @@ namespace ConnectBA.TeamViewerUtil
             return false;
         }
 
-        public static bool IsInstalledTeamViewerOwningByUs()
+        public static bool IsInstalledTeamViewerOwnedByUs()
         {
             const string owningCompanyNameValue = "OwningManagerCompanyName";
             const string publisherName = "Oblerel";
