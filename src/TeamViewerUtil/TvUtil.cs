@@ -889,10 +889,10 @@ namespace ConnectBA.TeamViewerUtil
             }
 
             using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            using RegistryKey tvWow64Key = baseKey.OpenSubKey(TEAMVIEWER_BRANCH, false);
-            if (tvWow64Key?.GetValue("Version") != null)
+            using RegistryKey tv64BitKey = baseKey.OpenSubKey(TEAMVIEWER_BRANCH, false);
+            if (tv64BitKey?.GetValue("Version") != null)
             {
-                return tvWow64Key?.GetValue("Version")?.ToString().Trim();
+                return tv64BitKey?.GetValue("Version")?.ToString().Trim();
             }
             return null;
         }
@@ -939,8 +939,8 @@ namespace ConnectBA.TeamViewerUtil
             if (!result)
             {
                 using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                using RegistryKey tvWow64Key = baseKey.OpenSubKey(TEAMVIEWER_BRANCH, false);
-                result = CheckTeamViewerInstalled(tvWow64Key);
+                using RegistryKey tv64BitKey = baseKey.OpenSubKey(TEAMVIEWER_BRANCH, false);
+                result = CheckTeamViewerInstalled(tv64BitKey);
             }
             return result;
         }
@@ -1069,11 +1069,11 @@ namespace ConnectBA.TeamViewerUtil
             }
 
             using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (RegistryKey tvWow64Key = baseKey.OpenSubKey(TEAMVIEWER_BRANCH, false))
+            using (RegistryKey tv64BitKey = baseKey.OpenSubKey(TEAMVIEWER_BRANCH, false))
             {
-                if (tvWow64Key?.GetValue(owningCompanyNameValue) != null)
+                if (tv64BitKey?.GetValue(owningCompanyNameValue) != null)
                 {
-                    string owningCompanyName = tvWow64Key?.GetValue(owningCompanyNameValue)?.ToString().Trim(); ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Debug, $"OwningManagerCompanyName (x64): {owningCompanyName}");
+                    string owningCompanyName = tv64BitKey?.GetValue(owningCompanyNameValue)?.ToString().Trim(); ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Debug, $"OwningManagerCompanyName (x64): {owningCompanyName}");
                     return owningCompanyName.StartsWith(publisherName, StringComparison.OrdinalIgnoreCase);
                 }
             }
