@@ -29,7 +29,7 @@ namespace ConnectBA
         {
             using (var response = await GetEnrollmentServer(uri))
             {
-                return ParsePostEnrollmentServerResponse<T>(response);
+                return ParseEnrollmentServerResponse<T>(response);
             }
         }
 
@@ -263,7 +263,7 @@ namespace ConnectBA
         {
             using (var response = PostEnrollmentServer(uri, token, parameters))
             {
-                return ParsePostEnrollmentServerResponse<T>(response);
+                return ParseEnrollmentServerResponse<T>(response);
             }
         }
 
@@ -273,11 +273,11 @@ namespace ConnectBA
             // await stay on the UI thread when called from it.
             using (var response = await PostEnrollmentServerAsync(uri, token, parameters).ConfigureAwait(continueOnCapturedContext: true))
             {
-                return ParsePostEnrollmentServerResponse<T>(response);
+                return ParseEnrollmentServerResponse<T>(response);
             }
         }
 
-        private static T ParsePostEnrollmentServerResponse<T>(HttpWebResponse response)
+        private static T ParseEnrollmentServerResponse<T>(HttpWebResponse response)
         {
             using (var responseStream = response.GetResponseStream())
             {
