@@ -288,8 +288,8 @@ namespace ConnectBA
                     throw new InvalidOperationException();
                 }
 
-                var stream = new StreamReader(responseStream, Encoding.GetEncoding("utf-8"));
-                var jsonResponse = stream.ReadToEnd();
+                var reader = new StreamReader(responseStream, Encoding.GetEncoding("utf-8"));
+                var jsonResponse = reader.ReadToEnd();
 
                 // Log response with sensitive data filtering
                 ConnectBA.Logging.SecureLogger.Log(LogLevel.Verbose, $"Received enrollment server response, length: {jsonResponse?.Length ?? 0} characters", "Enrollment");
