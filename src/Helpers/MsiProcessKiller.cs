@@ -205,10 +205,10 @@ namespace ConnectBA.Helpers;
                 // Each call runs a separate WMI query, so walking a deep tree costs one query per
                 // ancestor.
                 using var searcher = new System.Management.ManagementObjectSearcher($"SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = {processId}");
-                var obj = searcher.Get().Cast<ManagementObject>().FirstOrDefault();
-                if (obj != null)
+                var process = searcher.Get().Cast<ManagementObject>().FirstOrDefault();
+                if (process != null)
                 {
-                    return Convert.ToInt32(obj["ParentProcessId"]);
+                    return Convert.ToInt32(process["ParentProcessId"]);
                 }
             }
             catch
@@ -230,13 +230,13 @@ namespace ConnectBA.Helpers;
             try
             {
                 using var searcher = new System.Management.ManagementObjectSearcher($"SELECT CommandLine FROM Win32_Process WHERE ProcessId = {processId}");
-                var obj = searcher.Get().Cast<ManagementObject>().FirstOrDefault();
-                if (obj != null)
+                var process = searcher.Get().Cast<ManagementObject>().FirstOrDefault();
+                if (process != null)
                 {
                     // WMI gives a null CommandLine for processes whose details are not readable,
                     // for example those owned by another user without elevation; that comes back
                     // as empty.
-                    return obj["CommandLine"]?.ToString() ?? string.Empty;
+                    return process["CommandLine"]?.ToString() ?? string.Empty;
                 }
             }
             catch
