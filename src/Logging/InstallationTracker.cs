@@ -422,9 +422,7 @@ namespace ConnectBA.Logging
                             string displayValue = rawValue?.ToString() ?? "(null)";
 
                             // Redact token-like values
-                            bool isSensitive = SecureLogger.IsSensitive(valueName);
-
-                            if (isSensitive)
+                            if (SecureLogger.IsSensitive(valueName))
                             {
                                 displayValue = "***REDACTED***";
                             }
