@@ -176,8 +176,7 @@ namespace ConnectBA
 
         /// <summary>
         /// ActionStart text is shown only when suppression is off and the phase is Installing.
-        /// Every caller here sets suppression to true, so this text is not shown under the shown
-        /// code.
+        /// Every caller here sets suppression to true, so this text is never shown.
         /// </summary>
         private void ExecuteMsiMessage(object sender, ExecuteMsiMessageEventArgs e)
         {
