@@ -35,9 +35,9 @@ namespace ConnectBA
             SetLanguageResourceDictionary(element, GetLocXamlFilePath(GetElementName(element), inFiveCharLang));
         }
 
-        private static string GetLocXamlFilePath(string element, string inFiveCharLang)
+        private static string GetLocXamlFilePath(string elementName, string inFiveCharLang)
         {
-            string xamlFileName = element + "." + inFiveCharLang + ".xaml";
+            string xamlFileName = elementName + "." + inFiveCharLang + ".xaml";
             // Language files are looked up in the i18N folder next to this assembly, as
             // "<ElementName>.<culture>.xaml".
             var assemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? ".";
