@@ -43,8 +43,8 @@ namespace ConnectBA
 
         private const string SYNCCLIENTINSTALLER_PKG = "SyncClientInstaller";
         private const string NOTIFICATIONCLIENTTALLER_PKG = "NotificationClientInstaller";
-        private bool _isRDSChoosed = false;
-        private bool _isSyncClientChoosed = false;
+        private bool _isRDSChosen = false;
+        private bool _isSyncClientChosen = false;
         private bool _allowComponentView;
         private bool _isDataCollectionSupported;
         private bool _isOnModifing = false;
@@ -769,19 +769,19 @@ namespace ConnectBA
                 // outside it, so handlers never run while the lock is held.
                 lock (this)
                 {
-                    return this._isRDSChoosed;
+                    return this._isRDSChosen;
                 }
             }
             set
             {
                 lock (this)
                 {
-                    if (this._isRDSChoosed == value)
+                    if (this._isRDSChosen == value)
                     {
                         return;
                     }
 
-                    this._isRDSChoosed = value;
+                    this._isRDSChosen = value;
                 }
                 OnPropertyChanged("IsRDSChoosed");
                 // The status row depends on this choice, so it is notified together with it.
@@ -797,19 +797,19 @@ namespace ConnectBA
                 {
                     // This always reports false when the component page is not allowed, whatever
                     // was stored.
-                    return AllowComponentView && this._isSyncClientChoosed;
+                    return AllowComponentView && this._isSyncClientChosen;
                 }
             }
             set
             {
                 lock (this)
                 {
-                    if (this._isSyncClientChoosed == value)
+                    if (this._isSyncClientChosen == value)
                     {
                         return;
                     }
 
-                    this._isSyncClientChoosed = value;
+                    this._isSyncClientChosen = value;
                 }
                 OnPropertyChanged("IsSyncClientChoosed");
                 OnPropertyChanged("IsSyncClientStatusVisible");
