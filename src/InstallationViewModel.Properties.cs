@@ -313,7 +313,7 @@ namespace ConnectBA
         /// </summary>
         public bool IsWaitingState
         {
-            get { return _isModifing ?
+            get { return _isModifying ?
                     Root.DetectState == DetectionState.Present && Root.InstallState == InstallationState.Waiting :
                     Root.DetectState == DetectionState.Absent && Root.InstallState == InstallationState.Waiting; }
         }

@@ -43,7 +43,7 @@ namespace ConnectBA
             using (SuppressPropertyChanges())
             {
                 // Initial installation manages the default selection state of checkboxes
-                if (!_isOnModifing)
+                if (!_isOnModifying)
                 {
                     // Default behavior: if no environment variables, select all by default assuming both are not installed
                     if (AllowComponentView)
@@ -381,8 +381,8 @@ namespace ConnectBA
             JObject eventParameters = new JObject()
             {
                 ["Status"] = status,
-                ["RdsInstalledStatus"] = GetInstalledStatus(_isOblerelConnectTeamViewerInstalled, IsRDSChoosed, IsTeamViewerInstalledForResultScreen, _isModifing, status == 1),
-                ["DataCollectorInstalledStatus"] = GetInstalledStatus(_isOblerelConnectSyncClientInstalled, IsSyncClientChoosed, IsSyncClientInstalled, _isModifing, status == 1)
+                ["RdsInstalledStatus"] = GetInstalledStatus(_isOblerelConnectTeamViewerInstalled, IsRDSChoosed, IsTeamViewerInstalledForResultScreen, _isModifying, status == 1),
+                ["DataCollectorInstalledStatus"] = GetInstalledStatus(_isOblerelConnectSyncClientInstalled, IsSyncClientChoosed, IsSyncClientInstalled, _isModifying, status == 1)
             };
 
             #region Debug

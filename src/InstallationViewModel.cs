@@ -47,7 +47,7 @@ namespace ConnectBA
         private bool _isSyncClientChosen = false;
         private bool _allowComponentView;
         private bool _isDataCollectionSupported;
-        private bool _isOnModifing = false;
+        private bool _isOnModifying = false;
         private bool _isOblerelConnectTeamViewerInstalled = false;
         private bool _isOblerelConnectSyncClientInstalled = false;
 
@@ -85,7 +85,7 @@ namespace ConnectBA
         private string _teamViewerSettingsFilePath;
 
         private bool _isCountriesInitialized;
-        private bool _isModifing;
+        private bool _isModifying;
         private string _message;
         private bool _downgrade;
         private string _instrumentId;
@@ -183,7 +183,7 @@ namespace ConnectBA
                              || InstallPhase == InstallPhase.Instrument
                              || InstallPhase == InstallPhase.License
                              || InstallPhase == InstallPhase.Contact
-                             || (InstallPhase == InstallPhase.Component && !_isModifing)));
+                             || (InstallPhase == InstallPhase.Component && !_isModifying)));
 
         public bool IsBackVisible => BackCommand.CanExecute(this);
 
@@ -216,7 +216,7 @@ namespace ConnectBA
                     // user can try again.
                     _isPlanning = true;
                     await OnInstall();
-                    if (_isModifing)
+                    if (_isModifying)
                         ConnectBootstrapper.Plan(LaunchAction.Modify);
                     else
                         ConnectBootstrapper.Plan(LaunchAction.Install);
@@ -348,7 +348,7 @@ namespace ConnectBA
         /// </summary>
         public ICommand ModifyCommand => _modifyCommand ??= new RelayCommand(param =>
         {
-            if (_isModifing)
+            if (_isModifying)
                 return;
 
             UpdateInstallFlags();
@@ -403,9 +403,9 @@ namespace ConnectBA
                 return;
             }
 
-            // _isModifing hides the modify view (IsModifyViewVisible) and changes how Back,
+            // _isModifying hides the modify view (IsModifyViewVisible) and changes how Back,
             // Install and the result flags behave.
-            _isModifing = true;
+            _isModifying = true;
             InstallPhase = InstallPhase.Component;
 
         }, param => IsModifyViewVisible && AllowComponentView && IsAtLeastOneComponentCanBeChoosed);
@@ -428,7 +428,7 @@ namespace ConnectBA
         /// </summary>
         public bool IsModifyViewVisible =>
             Root.DetectState == DetectionState.Present && Root.InstallState == InstallationState.Waiting
-                && !_isModifing && !_isPlanning;
+                && !_isModifying && !_isPlanning;
 
         public bool IsModifyVisible => ModifyCommand.CanExecute(this);
 
@@ -553,7 +553,7 @@ namespace ConnectBA
         /// </summary>
         bool OnModify()
         {
-            this._isOnModifing = true;
+            this._isOnModifying = true;
 
             // The region XML is fetched only once. Later calls reuse the text already loaded.
             if (string.IsNullOrEmpty(this._regionXmlText))
@@ -578,7 +578,7 @@ namespace ConnectBA
             // country selected.
             this.SelectedCountry = this.Countries.Find(c => c.Abbreviation.Equals(this.SelectedCountryAbbrFromRegistry, StringComparison.OrdinalIgnoreCase));
             RefreshToken();
-            this._isOnModifing = false;
+            this._isOnModifying = false;
             return true;
         }
 
@@ -931,11 +931,11 @@ namespace ConnectBA
         {
             get
             {
-                if (_isModifing && IsFailed)
+                if (_isModifying && IsFailed)
                 {
                     return _isOblerelConnectTeamViewerInstalled || (IsRDSChoosed && IsTeamViewerInstalledForResultScreen());
                 }
-                else if (!_isModifing && IsFailed)
+                else if (!_isModifying && IsFailed)
                 {
                     return IsRDSStatusVisible && IsTeamViewerInstalledForResultScreen();
                 }
@@ -954,11 +954,11 @@ namespace ConnectBA
         {
             get
             {
-                if (_isModifing && IsFailed)
+                if (_isModifying && IsFailed)
                 {
                     return IsRDSChoosed && !_isOblerelConnectTeamViewerInstalled && !IsTeamViewerInstalledForResultScreen();
                 }
-                else if (!_isModifing && IsFailed)
+                else if (!_isModifying && IsFailed)
                 {
                     return IsRDSStatusVisible && !IsTeamViewerInstalledForResultScreen();
                 }
@@ -976,11 +976,11 @@ namespace ConnectBA
         {
             get
             {
-                if (_isModifing && IsFailed)
+                if (_isModifying && IsFailed)
                 {
                     return _isOblerelConnectSyncClientInstalled || (IsSyncClientChoosed && IsSyncClientInstalled());
                 }
-                else if (!_isModifing && IsFailed)
+                else if (!_isModifying && IsFailed)
                 {
                     return IsSyncClientStatusVisible && IsSyncClientInstalled();
                 }
@@ -994,11 +994,11 @@ namespace ConnectBA
         {
             get
             {
-                if (_isModifing && IsFailed)
+                if (_isModifying && IsFailed)
                 {
                     return IsSyncClientChoosed && !_isOblerelConnectSyncClientInstalled && !IsSyncClientInstalled();
                 }
-                else if (!_isModifing && IsFailed)
+                else if (!_isModifying && IsFailed)
                 {
                     return IsSyncClientStatusVisible && !IsSyncClientInstalled();
                 }
