@@ -380,7 +380,7 @@ namespace ConnectBA
             return System.Text.RegularExpressions.Regex.IsMatch(serialNumber, pattern);
         }
 
-        public bool IsAtLeastOneComponentChoosed => (IsRDSEnabled && IsRDSChoosed) || (IsSyncClientEnabled && IsSyncClientChoosed);
+        public bool IsAtLeastOneComponentChosen => (IsRDSEnabled && IsRDSChoosed) || (IsSyncClientEnabled && IsSyncClientChoosed);
 
         /// <summary>
         /// Any phase without a case, including LanguageSelection's neighbours past Component,
@@ -406,7 +406,7 @@ namespace ConnectBA
                     return CustomerInfoValidator.ValidateCustomerName(ContactName) &&
                            CustomerInfoValidator.ValidateCustomerEmail(ContactEmail);
                 case InstallPhase.Component:
-                    return IsAtLeastOneComponentChoosed;
+                    return IsAtLeastOneComponentChosen;
                 default:
                     return false;
             }

@@ -181,7 +181,7 @@ namespace ConnectBA
         /// <summary>
         /// Posts user component choice to enrollment server
         /// </summary>
-        private void PostUserChoosedComponents()
+        private void PostUserChosenComponents()
         {
             WithTokenRefresh(() =>
             {

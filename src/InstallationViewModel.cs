@@ -230,7 +230,7 @@ namespace ConnectBA
                     _isPlanning = false;
                 }
             }
-        }, param => IsInstallVisible && IsAtLeastOneComponentChoosed);
+        }, param => IsInstallVisible && IsAtLeastOneComponentChosen);
 
         public bool IsInstallVisible
         {
@@ -408,13 +408,13 @@ namespace ConnectBA
             _isModifying = true;
             InstallPhase = InstallPhase.Component;
 
-        }, param => IsModifyViewVisible && AllowComponentView && IsAtLeastOneComponentCanBeChoosed);
+        }, param => IsModifyViewVisible && AllowComponentView && IsAtLeastOneComponentCanBeChosen);
 
         /// <summary>
         /// Modify is offered only when at least one of the two components is not yet installed. If
         /// both are present, there is nothing left to add.
         /// </summary>
-        public bool IsAtLeastOneComponentCanBeChoosed
+        public bool IsAtLeastOneComponentCanBeChosen
         {
             get
             {
@@ -681,7 +681,7 @@ namespace ConnectBA
 
             // The component choice is posted only when the user could make one.
             if (AllowComponentView)
-                PostUserChoosedComponents();
+                PostUserChosenComponents();
 
             InstallAppSettingsAndInstrumentFile();
         }
