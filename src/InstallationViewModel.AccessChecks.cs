@@ -361,7 +361,7 @@ namespace ConnectBA
         ///  Checks if the TeamViewer server is reachable
         ///  </summary>
         ///  <returns></returns>
-        private async Task<bool> CheckTeamViewerIsAccessableAsync(CancellationToken cancellationToken = default(CancellationToken))
+        private async Task<bool> CheckTeamViewerIsAccessibleAsync(CancellationToken cancellationToken = default(CancellationToken))
         {
             try
             {
