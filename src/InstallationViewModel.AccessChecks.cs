@@ -509,9 +509,8 @@ namespace ConnectBA
 
         public async Task<bool> CanInstallInstallerAsync(CancellationToken cancellationToken = default(CancellationToken))
         {
-            // Despite its name, this flag is true only when the current token is in the
-            // Administrators role. With UAC on, an unelevated admin token usually reports false.
-            var isNormalUser = await Task.Run(new Func<bool>(() =>
+            // With UAC on, an unelevated admin token usually reports false.
+            var isAdministrator = await Task.Run(new Func<bool>(() =>
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
@@ -519,8 +518,8 @@ namespace ConnectBA
                     return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
                 }
             }), cancellationToken);
-            ConnectBootstrapper.Model?.Engine?.Log(isNormalUser ? LogLevel.Verbose : LogLevel.Error, "Installer access check result: " + (isNormalUser ? "Success" : "Failure"));
-            return (isNormalUser);
+            ConnectBootstrapper.Model?.Engine?.Log(isAdministrator ? LogLevel.Verbose : LogLevel.Error, "Installer access check result: " + (isAdministrator ? "Success" : "Failure"));
+            return (isAdministrator);
         }
 
         public static async Task<bool> CanInstallServiceAsync(CancellationToken cancellationToken = default(CancellationToken))
