@@ -527,9 +527,9 @@ namespace ConnectBA
             var serviceInstallationAccessGranted = await Task.Run(new Func<bool>(() =>
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                // Access mask 2 is passed to OpenSCManager. A zero handle means the request was
-                // refused, and it is reported as no service-install access.
-                var scManagerHandle = OpenSCManager(null, null, 2U);
+                // A zero handle means the request was refused, and it is reported as no
+                // service-install access.
+                var scManagerHandle = OpenSCManager(null, null, SC_MANAGER_CREATE_SERVICE);
                 if (scManagerHandle == IntPtr.Zero)
                 {
                     return false;
