@@ -305,12 +305,11 @@ namespace ConnectBA
 
         private bool ProcessRefreshTokenResponse(TokenReply response, bool rootFailed = true)
         {
-            // The value is the composed id string itself, not a length, despite the name.
-            var tempIdLength = $"{InstrumentId}-{SerialNumber}";
+            var composedId = $"{InstrumentId}-{SerialNumber}";
             // The backend limits the combined "InstrumentId-SerialNumber" to 50 characters,
             // including the hyphen. For example, a 30-character id and a 20-character serial give
             // 51 and are rejected. This check runs before the response is examined at all.
-            if (tempIdLength.Length > 50)
+            if (composedId.Length > 50)
             {
                 ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Error, string.Format(CultureInfo.InvariantCulture, Properties.Resources.CharacterLimitError, BundleVersion));
                 ShowErrorMessageBox(GetResource("CharacterLimitExceeds"), rootFailed);
