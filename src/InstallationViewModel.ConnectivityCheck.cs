@@ -197,7 +197,7 @@ namespace ConnectBA
                 // 4. Categorize results and generate detailed logs
                 var networkCategorization = CategorizeNetworkResults(results);
                 bool azureAccess = networkCategorization.IotHubAccess;
-                bool telespectorAccess = networkCategorization.TeamViewerIsAccessible;
+                bool teamViewerAccess = networkCategorization.TeamViewerIsAccessible;
                 bool oblerelDomainAccess = networkCategorization.OblerelDomainIsAccessible;
                 StringBuilder connectivityLogs = networkCategorization.ConnectivityLogs;
                 
@@ -217,8 +217,8 @@ namespace ConnectBA
                     IotHubConnectivityStatus = azureAccess;
                     IoTHubError = azureAccess ? String.Empty : LocalizeOrDefault("IoTHubConnectivityError", "Please verify this PC allows connections to *.azure-devices.net (and *.azure-devices.cn for China).");
                     
-                    TeamViewerConnectivityStatus = telespectorAccess;
-                    TeamViewerError = telespectorAccess ? String.Empty : LocalizeOrDefault("TeamViewerConnectivityError", "Please verify this PC allows connections to *.teamviewer.com (and *.teamviewer.cn for China).");
+                    TeamViewerConnectivityStatus = teamViewerAccess;
+                    TeamViewerError = teamViewerAccess ? String.Empty : LocalizeOrDefault("TeamViewerConnectivityError", "Please verify this PC allows connections to *.teamviewer.com (and *.teamviewer.cn for China).");
                     
                     OblerelDomainConnectivityStatus = oblerelDomainAccess;
                     OblerelDomainError = oblerelDomainAccess ? String.Empty : LocalizeOrDefault("OblerelDomainConnectivityError", "Please verify this PC allows connections to *.oblerel.com (and *.myOblerel.cn for China).");
@@ -236,7 +236,7 @@ namespace ConnectBA
                     // For normal mode: IoT Hub, TeamViewer and Oblerel are critical
                     bool networkChecksPassed = IsDataSyncOnlyMode 
                         ? (azureAccess && oblerelDomainAccess) 
-                        : (azureAccess && telespectorAccess && oblerelDomainAccess);
+                        : (azureAccess && teamViewerAccess && oblerelDomainAccess);
                     
                     AllConnectivityChecksPassed = networkChecksPassed &&
                                                    registryWritable && appInstallable && serviceInstallable;
@@ -271,7 +271,7 @@ namespace ConnectBA
                 bool shouldShowProxyDialog = !azureAccess || !oblerelDomainAccess;
                 if (!IsDataSyncOnlyMode)
                 {
-                    shouldShowProxyDialog = shouldShowProxyDialog || !telespectorAccess;
+                    shouldShowProxyDialog = shouldShowProxyDialog || !teamViewerAccess;
                 }
                 
                 if (shouldShowProxyDialog)
@@ -687,7 +687,7 @@ namespace ConnectBA
             bool azureAccess = true;
             // All three access flags start true, so an empty result list reports every domain as
             // reachable. A flag only becomes false when a matching host fails.
-            bool telespectorAccess = true; // Assume true until a Teamviewer check fails
+            bool teamViewerAccess = true; // Assume true until a Teamviewer check fails
             bool oblerelDomainAccess = true;
             
             // Track individual teamviewer tunnel hosts to support domain fallback
@@ -766,7 +766,7 @@ namespace ConnectBA
                         else if (!isSuccess && !isIgnored)
                         {
                             // Other teamviewer hosts (ends/queue/push/etc.) - strict check
-                            telespectorAccess = false;
+                            teamViewerAccess = false;
                         }
                         continue;
                 }
@@ -779,19 +779,19 @@ namespace ConnectBA
             {
                 // .com domain: if one router tunnel failed but another succeeded, TV domain is accessible
                 if (routerTunnelFailed && !routerTunnelSuccess)
-                    telespectorAccess = false; // No success proof within .com domain
+                    teamViewerAccess = false; // No success proof within .com domain
                 // Master tunnel: if it failed and another master succeeded, domain is accessible
                 if (masterTunnelFailed && !masterTunnelSuccess)
-                    telespectorAccess = false;
+                    teamViewerAccess = false;
                 // .cn domain: if a router .cn tunnel failed but another succeeded, TV domain is accessible
                 if (routerCNTunnelFailed && !routerCNTunnelSuccess)
-                    telespectorAccess = false;
+                    teamViewerAccess = false;
             }
 
             // In Data Sync Only mode the TeamViewer flag is still returned as true because no
             // TeamViewer check ran. The log line shows SKIPPED so that this true is not read as a
             // passed check.
-            string tvAccessLog = IsDataSyncOnlyMode ? "SKIPPED (Data Sync Only)" : (telespectorAccess ? "OK" : "FAIL");
+            string tvAccessLog = IsDataSyncOnlyMode ? "SKIPPED (Data Sync Only)" : (teamViewerAccess ? "OK" : "FAIL");
             connectivityLogs.AppendLine($"Result categorization completed: IoT Hub: {(azureAccess ? "OK" : "FAIL")}, TeamViewer: {tvAccessLog}, Oblerel: {(oblerelDomainAccess ? "OK" : "FAIL")}");
             
             connectivityLogs.AppendLine(FormatConnectivityResultsTable(results));
@@ -800,7 +800,7 @@ namespace ConnectBA
             return new NetworkCategorizationResult 
             { 
                 IotHubAccess = azureAccess,
-                TeamViewerIsAccessible = telespectorAccess,
+                TeamViewerIsAccessible = teamViewerAccess,
                 OblerelDomainIsAccessible = oblerelDomainAccess,
                 ConnectivityLogs = connectivityLogs 
             };
