@@ -128,8 +128,8 @@ namespace ConnectBA
         {
             // The package that this variable names (the managed host's .NET prerequisite) is
             // cleared to None; the other packages keep their plan.
-            bool? isDataSyncOnly = ConnectBootstrapper.Model?.Engine?.StringVariables.Contains("MbaNetfxPackageId");
-            if (isDataSyncOnly == true && e.PackageId == ConnectBootstrapper.Model.Engine.StringVariables["MbaNetfxPackageId"])
+            bool? hasNetfxPackageId = ConnectBootstrapper.Model?.Engine?.StringVariables.Contains("MbaNetfxPackageId");
+            if (hasNetfxPackageId == true && e.PackageId == ConnectBootstrapper.Model.Engine.StringVariables["MbaNetfxPackageId"])
             {
                 e.State = RequestState.None;
             }
