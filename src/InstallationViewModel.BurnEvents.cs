@@ -194,7 +194,7 @@ namespace ConnectBA
             {
                 ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Error,
                     $"PlanComplete: planning failed during change. status=0x{e.Status:X8}");
-                PostEvent(2, Failure, Message);
+                PostEvent(FAILURE_STATUS, Failure, Message);
             }
 
             UpdateInstallFlags();
@@ -438,7 +438,7 @@ namespace ConnectBA
             else
             {
                 var overallSuccess = !Root.Failed && !Root.Canceled && Hresult.Succeeded(e.Status);
-                var notifyArg = overallSuccess ? 1 : 2;
+                var eventStatus = overallSuccess ? SUCCESS_STATUS : FAILURE_STATUS;
 
                 if (IsPlanningUninstall)
                 {
@@ -509,7 +509,7 @@ namespace ConnectBA
 
                     if (IsPlanningChange)
                     {
-                        PostEvent(notifyArg, Failure, Message);
+                        PostEvent(eventStatus, Failure, Message);
                     }
                 }
 

@@ -381,14 +381,14 @@ namespace ConnectBA
             JObject eventParameters = new JObject()
             {
                 ["Status"] = status,
-                ["RdsInstalledStatus"] = GetInstalledStatus(_isOblerelConnectTeamViewerInstalled, IsRDSChoosed, IsTeamViewerInstalledForResultScreen, _isModifying, status == 1),
-                ["DataCollectorInstalledStatus"] = GetInstalledStatus(_isOblerelConnectSyncClientInstalled, IsSyncClientChoosed, IsSyncClientInstalled, _isModifying, status == 1)
+                ["RdsInstalledStatus"] = GetInstalledStatus(_isOblerelConnectTeamViewerInstalled, IsRDSChoosed, IsTeamViewerInstalledForResultScreen, _isModifying, status == SUCCESS_STATUS),
+                ["DataCollectorInstalledStatus"] = GetInstalledStatus(_isOblerelConnectSyncClientInstalled, IsSyncClientChoosed, IsSyncClientInstalled, _isModifying, status == SUCCESS_STATUS)
             };
 
             #region Debug
             // FailureType and DetailMessage are added only for non-success statuses, so a
             // successful event never carries these keys.
-            if (status != 1)
+            if (status != SUCCESS_STATUS)
             {
                 eventParameters["FailureType"] = failure;
                 eventParameters["DetailMessage"] = detail;
