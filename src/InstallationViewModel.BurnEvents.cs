@@ -288,7 +288,7 @@ namespace ConnectBA
                         {
                             ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Error,
                                 $"TeamViewer uninstall failed with status: 0x{e.Status:X8} ({GetMsiErrorDescription(e.Status)}) and TeamViewer is still installed");
-                            Failure = 5; // TeamViewer failure
+                            Failure = TEAMVIEWER_PACKAGE_FAILED; // TeamViewer failure
                             Root.Failed = true;
                             return;
                         }
@@ -317,7 +317,7 @@ namespace ConnectBA
                         {
                             ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Error,
                                 $"TeamViewer configuration failed: {ex.Message}");
-                            Failure = 5; // TeamViewer failure
+                            Failure = TEAMVIEWER_PACKAGE_FAILED; // TeamViewer failure
                             Root.Failed = true;
                             return;
                         }
@@ -326,7 +326,7 @@ namespace ConnectBA
                     {
                         ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Error,
                             $"TeamViewer installation failed with status: 0x{e.Status:X8} ({GetMsiErrorDescription(e.Status)})");
-                        Failure = 5; // TeamViewer failure
+                        Failure = TEAMVIEWER_PACKAGE_FAILED; // TeamViewer failure
                         Root.Failed = true;
                         return;
                     }
@@ -336,7 +336,7 @@ namespace ConnectBA
             {
                 ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Error,
                     $"Package {e.PackageId} failed with status 0x{e.Status:X8}");
-                Failure = 3; // Install failure
+                Failure = PACKAGE_EXECUTION_FAILED; // Install failure
                 Root.Failed = true;
                 return;
             }

@@ -681,7 +681,7 @@ namespace ConnectBA
                     ShowWarningMessageBox(GetResource("TeamViewerInstallationFailed"));
                     // Failure 2 marks an install or enrollment failure.
                     // DoTeamViewerGroupEnrollment uses 3 for a failed assignment.
-                    Failure = 2;
+                    Failure = FAILED_TO_INSTALL_TEAMVIEWER_CLIENT;
                     Root.Failed = true;
                     CompleteTeamViewerInstallation(false, "TeamViewer installation failed");
                     return;
@@ -832,7 +832,7 @@ namespace ConnectBA
             ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Verbose, Resources.LogAssignTvGroupFailed);
             // Failure 3 marks a failed group assignment, as distinct from the install failures
             // that set 2.
-            Failure = 3;
+            Failure = FAILED_TO_ASSIGN_TEAMVIEWER_GROUP;
             
             // Check if SyncClient was selected for installation
             var syncClientSelected = ConnectBootstrapper.Model?.Engine?.StringVariables?["SYNCCLIENT_INSTALL_OPTION"] ?? "0";
