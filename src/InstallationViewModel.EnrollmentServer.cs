@@ -707,7 +707,7 @@ namespace ConnectBA
             else if (nameof(RootViewModel.Canceled) == e.PropertyName && Root.Canceled)
             {
                 // Must close the wizard on the UI thread.
-                ConnectBootstrapper.Dispatcher.BeginInvoke((System.Delegate)new System.Action(() =>
+                ConnectBootstrapper.Dispatcher.BeginInvoke(new System.Action(() =>
                 {
                     // Send cancel event, then close the window.
                     PostCancelEvent();

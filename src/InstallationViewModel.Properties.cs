@@ -197,7 +197,7 @@ namespace ConnectBA
                 // The lambda reads _license when the dispatcher runs it, not when it is queued. If
                 // the property is set again before then, the view navigates to the newer value.
                 ConnectBootstrapper.Dispatcher.BeginInvoke(
-                    (Action)(() => ConnectBootstrapper.View?.Navigate(new Uri(_license))));
+                    () => ConnectBootstrapper.View?.Navigate(new Uri(_license)));
             }
         }
 
@@ -221,7 +221,7 @@ namespace ConnectBA
                 // Navigation is queued with BeginInvoke, so the setter does not wait for the UI
                 // thread and may be called from the engine thread.
                 ConnectBootstrapper.Dispatcher.BeginInvoke(
-                    (Action)(() => ConnectBootstrapper.View?.NavigateToEula()));
+                    () => ConnectBootstrapper.View?.NavigateToEula());
             }
         }
 
