@@ -473,12 +473,7 @@ namespace ConnectBA
         private bool HandleProxyAuthError(WebException ex, ref int attempt, int maxProxyRetries)
         {
             // Reset cursor BEFORE showing modal dialog (prevents permanent wait cursor)
-            ConnectBootstrapper.Dispatcher.Invoke(() =>
-            {
-                var cursor = Cursors.Arrow;
-                Mouse.OverrideCursor = cursor;
-                return cursor;
-            });
+            ConnectBootstrapper.Dispatcher.Invoke(() => Mouse.OverrideCursor = Cursors.Arrow);
 
             SecureLogger.Log(LogLevel.Error,
                 "Proxy authentication required (HTTP 407) during modify operation. Showing proxy configuration dialog.",
@@ -489,19 +484,14 @@ namespace ConnectBA
             try
             {
                 // The override cursor is cleared so the modal dialog shows the normal cursor.
-                ConnectBootstrapper.Dispatcher.Invoke(() => { Mouse.OverrideCursor = null; return (Cursor)null; });
+                ConnectBootstrapper.Dispatcher.Invoke(() => Mouse.OverrideCursor = null);
 
                 proxyDialogSuccess = ProxyHelper.ShowProxySettingsDialogWithSystemProxy(ConnectBootstrapper.View, true);
             }
             finally
             {
                 // Always restore the arrow cursor after dialog closes
-                ConnectBootstrapper.Dispatcher.Invoke(() =>
-                {
-                    var cursor = Cursors.Arrow;
-                    Mouse.OverrideCursor = cursor;
-                    return cursor;
-                });
+                ConnectBootstrapper.Dispatcher.Invoke(() => Mouse.OverrideCursor = Cursors.Arrow);
             }
 
             if (proxyDialogSuccess)
