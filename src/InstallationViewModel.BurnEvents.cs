@@ -112,7 +112,6 @@ namespace ConnectBA
             else
             {
                 Message = e.ErrorMessage;
-                var _ = e.PackageId;
                 // Failure code 4 marks an error raised by Burn during execution;
                 // ExecutePackageComplete uses 3 for a failed package and 5 for the host package.
                 Failure = 4;
@@ -228,8 +227,7 @@ namespace ConnectBA
             }
 
             // Back up the config files; they are restored after the package has executed
-            bool _isComponent = Guid.TryParse(e.PackageId, out Guid _guid);
-            if (_isComponent)
+            if (Guid.TryParse(e.PackageId, out _))
             {
                 ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Standard, $"ExecutePackageBegin: Detected component package (GUID) {e.PackageId} - performing backup of config files");
                 BackUpRestoreConfigFiles(true);
@@ -347,8 +345,7 @@ namespace ConnectBA
             }
 
             // Restore the config files backed up before the package executed
-            bool _isComponent = Guid.TryParse(e.PackageId, out Guid _guid);
-            if (_isComponent)
+            if (Guid.TryParse(e.PackageId, out _))
             {
                 ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Standard, $"ExecutePackageComplete: Restoring config files after component package {e.PackageId}");
                 BackUpRestoreConfigFiles(false);
