@@ -793,7 +793,7 @@ namespace ConnectBA
             // the user retry step, which can succeed once registration completes.
             try
             {
-                teamViewerId = GetTvGroup();
+                teamViewerId = GetTvId();
                 ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Verbose, "TeamViewer ID successfully retrieved: " + teamViewerId);
                 ConnectBootstrapper.Dispatcher.Invoke(() => Root.ProgressViewModel.Message = "TeamViewer registered (ID: " + teamViewerId + "). Starting assignment...");
             }

@@ -415,7 +415,7 @@ namespace ConnectBA
             //get TeamViewer ID from registry for enrollment, using a shorter 10 second timeout for assignment
             ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Verbose, $"Reading TeamViewer ID from registry with {RETRY_TV_GROUP_LOOKUP_COUNT} second timeout");
             // The wait here is RETRY_TV_GROUP_LOOKUP_COUNT polls of TV_GROUP_DELAY each, plus one
-            // final read. Unlike GetTvGroup, it never restarts the client.
+            // final read. Unlike GetTvId, it never restarts the client.
             var tvId = GetTvIdFromRegistry(RETRY_TV_GROUP_LOOKUP_COUNT, "Checking TeamViewer ID");
             
             // An empty ID throws instead of returning, so the phase-one retry loop treats it the
@@ -437,7 +437,7 @@ namespace ConnectBA
         /// Waits for the TeamViewer ID in the registry, restarting TeamViewer once if it does not appear.
         /// </summary>
         /// <exception cref="InvalidOperationException">If the TeamViewer ID cannot be read.</exception>
-        private string GetTvGroup()
+        private string GetTvId()
         {
             ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Verbose, "Entering GetTvGroup");
             // Check if user has manual proxy mode enabled - uses its own timeout
