@@ -522,7 +522,7 @@ namespace ConnectBA
         {
             ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Verbose, $"Entering GetTvIdFromRegistry with maxRetries: {maxRetries}");
             ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Verbose, Properties.Resources.LogReadTvIdBegin);
-            var returnProgress = !string.IsNullOrEmpty(progressMessagePrefix);
+            var showProgress = !string.IsNullOrEmpty(progressMessagePrefix);
             // The registry is read once more after the last sleep. For example, maxRetries 3 means
             // 4 reads and 3 sleeps. A value of 0 means one read and no wait.
             var count = 0;
@@ -540,7 +540,7 @@ namespace ConnectBA
                     break;
                 }
 
-                if (returnProgress)
+                if (showProgress)
                 {
                     // The countdown goes from maxRetries down to 1 and never shows 0. It assumes
                     // TV_GROUP_DELAY is one second.
