@@ -349,29 +349,29 @@ namespace ConnectBA
         private JObject EventParameters(int status, int failure, string detail)
         {
             // Component status codes: 0 = not installed, 1 = installed, 2 = failed
-            int GetInstalledStatus(bool isInstalled, bool isChoosed, Func<bool> isActuallyInstalled, bool modFlag, bool successFlag)
+            int GetInstalledStatus(bool isInstalled, bool isChosen, Func<bool> isActuallyInstalled, bool isModify, bool isSuccess)
             {
                 // On modify, a component already present before the change counts as installed (1)
                 // on success, as does one newly chosen.
-                if (modFlag)
+                if (isModify)
                 {
-                    if (successFlag)
-                        return isInstalled || isChoosed ? 1 : 0;
+                    if (isSuccess)
+                        return isInstalled || isChosen ? 1 : 0;
                     // Failure / cancel path
-                    if (isInstalled || (isChoosed && isActuallyInstalled()))
+                    if (isInstalled || (isChosen && isActuallyInstalled()))
                         return 1;
                     // A component neither present nor chosen is reported as 0, so only the
                     // components the user asked for can be reported as failed.
-                    return isChoosed ? 2 : 0;
+                    return isChosen ? 2 : 0;
                 }
                 else
                 {
                     // On a fresh install the prior state is ignored: success reports exactly the
                     // user's choice, so a chosen component is 1 and an unchosen one is 0.
-                    if (successFlag)
-                        return isChoosed ? 1 : 0;
+                    if (isSuccess)
+                        return isChosen ? 1 : 0;
                     // Failure / cancel path
-                    if (isChoosed)
+                    if (isChosen)
                         return isActuallyInstalled() ? 1 : 2;
                     return 0;
                 }
