@@ -187,8 +187,8 @@ namespace ConnectBA
             {
                 // WithTokenRefresh wraps the call; the lambda returns false on a non-OK status and
                 // true after the reply is stored.
-                ComponentReply repComponentParameters = Enrollment.PostEnrollmentServer<ComponentReply>($"{_enrollmentServer}/enrollments/components", Token, ComponentParameters);
-                if (repComponentParameters.StatusCode != HttpStatusCode.OK)
+                ComponentReply componentReply = Enrollment.PostEnrollmentServer<ComponentReply>($"{_enrollmentServer}/enrollments/components", Token, ComponentParameters);
+                if (componentReply.StatusCode != HttpStatusCode.OK)
                 {
                     SecureLogger.Log(LogLevel.Error, "Failed to start enrollment API call", "Component");
                     ShowErrorMessageBox(GetResourceWithZipPath("InstallationFailed"), true);
@@ -198,14 +198,14 @@ namespace ConnectBA
                 }
 
                 // Save the broker URL to InstrumentInfo
-                InstrumentInfo.OblerelConnect.BrokerUrl = repComponentParameters.BrokerUrl;
+                InstrumentInfo.OblerelConnect.BrokerUrl = componentReply.BrokerUrl;
                 // The server sends the app settings as Base64 text of UTF-8 JSON. When it is
                 // empty, the previously held content is kept.
-                if (!string.IsNullOrEmpty(repComponentParameters?.AppSettingString))
+                if (!string.IsNullOrEmpty(componentReply?.AppSettingString))
                 {
                     // This content is written to disk later by
                     // InstallAppSettingsAndInstrumentFile, and only if SyncClient is chosen.
-                    _appsettingJsonContent = Encoding.UTF8.GetString(Convert.FromBase64String(repComponentParameters.AppSettingString));
+                    _appsettingJsonContent = Encoding.UTF8.GetString(Convert.FromBase64String(componentReply.AppSettingString));
                 }
                 return true;
             }, "compoent", string.Empty);
