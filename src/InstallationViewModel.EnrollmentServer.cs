@@ -658,9 +658,9 @@ namespace ConnectBA
                 var vars = ConnectBootstrapper.Model?.Engine?.StringVariables;
                 // Only the "Prod" entry of the region's server list is ever used, matched
                 // case-sensitively.
-                var e = regionInformation.EnrollServerUrls.Find(env => env.EnvName.Equals("Prod"));
+                var prodServer = regionInformation.EnrollServerUrls.Find(env => env.EnvName.Equals("Prod"));
 
-                vars[ENROLLMENT_SERVER_VAR] = e.EnvUrl;
+                vars[ENROLLMENT_SERVER_VAR] = prodServer.EnvUrl;
 
                 var enrollmentServerFull = vars[ENROLLMENT_SERVER_VAR];
                 // A URL ending in "/api/v1" loses its last two characters ("v1") and gets
