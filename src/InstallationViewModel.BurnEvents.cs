@@ -103,9 +103,8 @@ namespace ConnectBA
                 e.Result = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result.Cancel;
             }
 
-            else if (InstallationState.Applying == Root.InstallState && 1223 == e.ErrorCode)
+            else if (InstallationState.Applying == Root.InstallState && (int)EngineError.UserCanceled == e.ErrorCode)
             {
-                // 1223 = ERROR_CANCELLED
                 Root.InstallState = Root.PreApplyState;
             }
 
