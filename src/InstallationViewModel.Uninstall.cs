@@ -35,7 +35,7 @@ namespace ConnectBA
             ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Standard, $"PlanPackageComplete: PackageId={e.PackageId}, Execute={e.Execute}, ActionState={e.Execute}");
             
             // Handle unenroll for sync or notification clients on uninstall
-            if (e.PackageId == SYNCCLIENTINSTALLER_PKG || e.PackageId == NOTIFICATIONCLIENTTALLER_PKG)
+            if (e.PackageId == SYNCCLIENTINSTALLER_PKG || e.PackageId == NOTIFICATIONCLIENTINSTALLER_PKG)
             {
                 ConnectBootstrapper.Model?.Engine?.Log(LogLevel.Standard, $"PlanPackageComplete: Relevant package for unenroll flow detected: {e.PackageId}");
                 

@@ -42,7 +42,7 @@ namespace ConnectBA
         private ICommand _runConnectivityCheckCommand;
 
         private const string SYNCCLIENTINSTALLER_PKG = "SyncClientInstaller";
-        private const string NOTIFICATIONCLIENTTALLER_PKG = "NotificationClientInstaller";
+        private const string NOTIFICATIONCLIENTINSTALLER_PKG = "NotificationClientInstaller";
         private bool _isRDSChosen = false;
         private bool _isSyncClientChosen = false;
         private bool _allowComponentView;
