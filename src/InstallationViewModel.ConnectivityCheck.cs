@@ -501,10 +501,10 @@ namespace ConnectBA
             List<string> enabledHosts = profileManager.GetHosts();
             
             // Log proxy settings for debugging
-            ProxySettings debugProxySettings = ProxyHelper.GetSavedProxySettings();
-            if (!string.IsNullOrEmpty(debugProxySettings.ProxyAddress))
+            ProxySettings savedProxySettings = ProxyHelper.GetSavedProxySettings();
+            if (!string.IsNullOrEmpty(savedProxySettings.ProxyAddress))
             {
-                SecureLogger.Log(LogLevel.Verbose, $"Proxy configured: {debugProxySettings.ProxyAddress}:{debugProxySettings.Port}", "Connectivity");
+                SecureLogger.Log(LogLevel.Verbose, $"Proxy configured: {savedProxySettings.ProxyAddress}:{savedProxySettings.Port}", "Connectivity");
             }
             else
             {
@@ -512,7 +512,7 @@ namespace ConnectBA
             }
             
             // Proactively test if proxy requires authentication BEFORE running full connectivity checks
-            if (string.IsNullOrEmpty(debugProxySettings.Username))
+            if (string.IsNullOrEmpty(savedProxySettings.Username))
             {
                 // Test proxy with a known host to see if proxy needs authentication
                 string testHost = enabledHosts.Count > 0 ? enabledHosts[0] : new Uri(ApiUris.GetUpdateServerUri()).Host;
@@ -565,7 +565,7 @@ namespace ConnectBA
                             // Re-apply proxy settings to capture authenticated system proxy
                             ApplySavedProxySettings();
                             // Reload to get updated credentials
-                            debugProxySettings = ProxyHelper.GetSavedProxySettings();
+                            savedProxySettings = ProxyHelper.GetSavedProxySettings();
                         }
                         else
                         {
@@ -594,9 +594,9 @@ namespace ConnectBA
             NetworkCredential proxyCredentials = null;
             // Credentials are only built when both the username and the password are set. A
             // username alone leads to unauthenticated checks.
-            if (!string.IsNullOrEmpty(debugProxySettings.Username) && !string.IsNullOrEmpty(debugProxySettings.Password))
+            if (!string.IsNullOrEmpty(savedProxySettings.Username) && !string.IsNullOrEmpty(savedProxySettings.Password))
             {
-                proxyCredentials = new NetworkCredential(debugProxySettings.Username, debugProxySettings.Password);
+                proxyCredentials = new NetworkCredential(savedProxySettings.Username, savedProxySettings.Password);
                 SecureLogger.Log(LogLevel.Verbose, "Proxy credentials prepared", "Connectivity");
             }
             else
