@@ -510,21 +510,21 @@ namespace ConnectBA
         public async Task<bool> CanInstallInstallerAsync(CancellationToken cancellationToken = default(CancellationToken))
         {
             // With UAC on, an unelevated admin token usually reports false.
-            var isAdministrator = await Task.Run(new Func<bool>(() =>
+            var isAdministrator = await Task.Run(() =>
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
                 {
                     return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
                 }
-            }), cancellationToken);
+            }, cancellationToken);
             ConnectBootstrapper.Model?.Engine?.Log(isAdministrator ? LogLevel.Verbose : LogLevel.Error, "Installer access check result: " + (isAdministrator ? "Success" : "Failure"));
             return (isAdministrator);
         }
 
         public static async Task<bool> CanInstallServiceAsync(CancellationToken cancellationToken = default(CancellationToken))
         {
-            var serviceInstallationAccessGranted = await Task.Run(new Func<bool>(() =>
+            var serviceInstallationAccessGranted = await Task.Run(() =>
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // A zero handle means the request was refused, and it is reported as no
@@ -537,7 +537,7 @@ namespace ConnectBA
                 // The handle is closed at once, because opening it is the whole test.
                 CloseServiceHandle(scManagerHandle);
                 return true;
-            }), cancellationToken);
+            }, cancellationToken);
             ConnectBootstrapper.Model?.Engine?.Log(serviceInstallationAccessGranted ? LogLevel.Verbose : LogLevel.Error, "Service install access check result: " + (serviceInstallationAccessGranted ? "Success" : "Failure"));
             return (serviceInstallationAccessGranted);
         }
@@ -757,11 +757,10 @@ namespace ConnectBA
                 testHost = ApiUris.GetUpdateServerUri();
 
                 // Run on background thread to avoid UI thread deadlock
-                proxyNeedsAuth = await Task.Run(new Func<bool>(() => ConnectBA.NetworkChecker.Service.NetworkTester.TestProxyNeedsAuthentication(testHost, msg =>
+                proxyNeedsAuth = await Task.Run(() => ConnectBA.NetworkChecker.Service.NetworkTester.TestProxyNeedsAuthentication(testHost, msg =>
                 {
                     ConnectBA.Logging.SecureLogger.Log(LogLevel.Verbose, msg, "Proxy");
-                    return;
-                }, proxySettings.ProxyAddress, proxySettings.Port, proxySettings.Username, proxySettings.Password)));
+                }, proxySettings.ProxyAddress, proxySettings.Port, proxySettings.Username, proxySettings.Password));
             }
             catch (Exception ex)
             {
@@ -780,7 +779,7 @@ namespace ConnectBA
                 var settingsChanged = false;
                 // The dialog must open on the UI thread, and the wait cursor is removed only for
                 // the time the dialog is shown.
-                await ConnectBootstrapper.Dispatcher.InvokeAsync(new Action(() =>
+                await ConnectBootstrapper.Dispatcher.InvokeAsync(() =>
                 {
                     // Temporarily remove wait cursor for proxy dialog and authentication flow
                     Cursor previousCursor = Mouse.OverrideCursor;
@@ -793,9 +792,7 @@ namespace ConnectBA
                     {
                         Mouse.OverrideCursor = previousCursor;
                     }
-
-                    return;
-                }));
+                });
                 ConnectBA.Logging.SecureLogger.Log(LogLevel.Verbose, string.Format(
                     "Proxy dialog closed. Settings changed: {0}", settingsChanged), "Proxy");
 
