@@ -203,14 +203,14 @@ namespace ConnectBA
 
         public string EulaLicense
         {
-            get { lock (this) { return _eulalicense; } }
+            get { lock (this) { return _eulaLicense; } }
             private set
             {
                 lock (this)
                 {
-                    if (_eulalicense == value)
+                    if (_eulaLicense == value)
                         return;
-                    _eulalicense = value;
+                    _eulaLicense = value;
                 }
 
                 ConnectBootstrapper.Model?.Engine?.Log(

@@ -103,7 +103,7 @@ namespace ConnectBA
         private string _appsettingJsonContent;
         private string _productLine;
         private string _license;
-        private string _eulalicense;
+        private string _eulaLicense;
         private bool _isIvdProduct;
         private string _bundleVersion;
         private InstallPhase _installPhase;
